@@ -1,0 +1,188 @@
+using System.Collections.ObjectModel;
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Net.Http;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Data;
+using System.Windows.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using FMBrowser.Models;
+using FMBrowser.Services;
+
+namespace FMBrowser;
+
+public sealed partial class MainViewModel : ObservableObject, IDisposable
+{
+    private const int MaxRecent = 30;
+    private const string CustomPreset = "Custom";
+
+    private readonly RadioBrowserClient _api;
+    private readonly RadioPlayer _player;
+    private readonly AppSettings _settings;
+    private readonly HashSet<string> _favoriteIds;
+    private List<Station>? _countryStations;
+    private List<Station>? _worldResults;
+    private bool _applyingPreset;
+    /// <summary>
+    /// Browsing starts by genre until something else is chosen.
+    /// </summary>
+    private BrowseKind _browseBy = BrowseKind.Genre;
+    /// <summary>
+    /// Starts as an empty list rather than null, so it can be read before any categories load.
+    /// </summary>
+    private IReadOnlyList<Category> _categories = [];
+
+    private readonly List<Category> _filters = [];
+    private string? _filterSummary;
+    private IReadOnlyList<Station>? _filterSource;
+    private int _fetchVersion;
+    private string? _stationSearch;
+    private string? _worldError;
+    private string? _emptyMessage;
+    private string? _listTitle;
+
+    private const int MinWorldSearch = 2;
+    private CancellationTokenSource? _searchDelay;
+    private string? _worldSearchError;
+    private Option<StationSort> _selectedSort;
+    private string _streamNote = "";
+    private PlayerState _playerState = PlayerState.Idle;
+    private string _playingArtist = "";
+    private ProcessLoopback? _loopback;
+    private BandMeter? _meter;
+    private DispatcherTimer? _meterTimer;
+    /// <summary>
+    /// Created with the view model, so it exists before any meter timer is set up.
+    /// </summary>
+    private readonly Stopwatch _meterClock = new();
+    /// <summary>
+    /// One block of BandMeter.FftSize samples. The field is readonly, so every meter read uses this
+    /// same array, and its length always matches the meter's FFT size.
+    /// </summary>
+    private readonly float[] _meterBlock = new float[BandMeter.FftSize];
+    /// <summary>What the countdown is waiting to do.</summary>
+    private AlertSwitch? _pendingSwitch;
+    /// <summary>Where Switch back sends you. Null until the switch happens.</summary>
+    private Station? _switchBackTo;
+    /// <summary>Ticks once a second while the ribbon counts down.</summary>
+    private DispatcherTimer? _ribbonClock;
+    private DateTime _ribbonUntil;
+    private int _countdown;
+    private bool _alertSwitching;
+    private Station? _switchTo;
+    private string _ribbonPrefix = "";
+    // The title most recently shown, so the ribbon can quote it later.
+    private string _lastPlayingTitle = "";
+    private string? _ribbonText;
+    private string? _alertArtist;
+    private string? _alertTitle;
+    private string? _alertFormError;
+    private WatchAlert? _editingAlert;
+    private string _worldSearch = "";
+
+    // Set once the saved filters are loaded, so we do not save back what we
+    // just read.
+    private bool _filtersRestored;
+    private string? _versionText;
+    private string? _updateStatus;
+    private string? _updateUrl;
+    private string? _noticesText;
+    private string? _logsStatus;
+    private string? _feedbackText;
+    private string? _chipText;
+    private string? _chipDetail;
+    private string? _speakerSyncStatus;
+    private string? _helpTopic;
+
+    private const string LicensePage = "https://radio-vendor.example/fmbrowser/license/";
+    private const string PrivacyPage = "https://radio-vendor.example/fmbrowser/privacy/";
+    private const string GuidePage = "https://radio-vendor.example/fmbrowser/guide/";
+    private const string SpeakerSyncPage = "https://radio-vendor.example/speakersync/";
+
+    // Themes.
+    private ListCollectionView _themeView;
+    private IReadOnlyList<ThemeTag> _themeTags = [];
+    private readonly HashSet<string> _themeTagsOn = [];
+    private bool _keepingThemeSelection;
+    private string? _themeSearch;
+    private string? _themeMessage;
+
+    private bool _disposed;
+
+    // The theme gallery loads once, the first time its tab opens.
+    private bool _galleryLoaded;
+    private const int GalleryPages = 10;
+    private const int LookFiles = 48;
+    private const int LookAtOnce = 3;
+    /// <summary>
+    /// Readonly and non-nullable, so only the constructor can create this timer. Unlike the
+    /// nullable timers above, it needs no null check before use.
+    /// </summary>
+    private readonly DispatcherTimer _sharedWatch; private string _galleryError = "";
+    private string _galleryMessage = "";
+
+    private readonly StationWatch _watch = new();
+    private readonly HashSet<string> _watchedIds;
+    private readonly Dictionary<string, WatchInfo> _watchInfo;
+    private DispatcherTimer? _watchClock;
+    private readonly HashSet<string> _watchChecking = [];
+
+    private bool _loading;
+    private bool _settingsReady;
+    private bool _applyingSettings;
+    // False while the window is down in the tray. Stops the meter timer
+    // burning a CPU for bars nobody can see.
+    private bool _visible = true;
+    private Option<string> _fitPrompting;
+    private Option<AlertAction> _alertCasting;
+    private Country? _selectedCountry;
+    private NavItem _selectedFolder;
+    private Station? _selectedStation;
+    private bool _isEditingStation;
+    private bool _addingStation;
+    private string _formName = "";
+    private Station? _reportedStation;
+    private bool _reportSent;
+    private string _reportFindings = "";
+    private bool _isPaused;
+    private int _busy;
+    private bool _equalizerEnabled;
+    private bool _equalizerOpen;
+    private bool _showStationArt = true;
+    private bool _isMini;
+    private bool _miniOnTop;
+    private double _volume = 80;
+    private string _status = "Loading...";
+    private bool _loadingCountries;
+    private DockSide _miniDock;
+    private bool _drawerOpen;
+    private bool _isMuted;
+    private bool _hasError;
+    private Station? _playingStation;
+    private bool _themeMakerOpen;
+    private bool _themeEditorOpen;
+    private bool _keepThemeSynced;
+    private ThemeEditor? _themeEditor;
+    private bool _themePickerOpen;
+    private ThemeOption? _selectedTheme;
+    private bool _settingsOpen;
+    private SettingsTab _settingsTab;
+    private string _profileIdText = "";
+    private bool _galleryBusy;
+    private SharedThemeCard? _reportingCard;
+    private bool _shareOpen;
+    private bool _shareQrVisible;
+    private string _profileMessage = "";
+    private bool _profileBusy;
+    private bool _codeSent;
+    private string _profileError = "";
+
+    /// <summary>
+    /// Getter-only, so only the constructor can assign this collection instance.
+    /// </summary>
+    public ObservableCollection<WatchAlert> Alerts { get; }
+
+    public event Action? BringForwardRequested;
+}

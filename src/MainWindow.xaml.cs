@@ -1,0 +1,62 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Media;
+using LibVLCSharp.Shared;
+using Wpf.Ui;
+using Wpf.Ui.Controls;
+using FMBrowser.Models;
+using FMBrowser.Services;
+
+namespace FMBrowser;
+
+public sealed record Option<T>(T Value, string Name) { public override string ToString() { return Name; } }
+/// <summary>
+/// This is the text lists show and read aloud. For example, Count 1 gives "Rock, 1 theme" and Count
+/// 3 gives "Rock, 3 themes".
+/// </summary>
+public sealed record ThemeTag(string Name, int Count, bool IsOn) { public override string ToString() { return $"{Name}, {Count} {(Count == 1 ? "theme" : "themes")}"; } }
+public sealed record NavItem(NavKind Kind, string Name, string Short, SymbolRegular Icon) { public override string ToString() { return Name; } }
+public sealed record StationRow(IReadOnlyList<Station> Items) { public override string ToString() { return string.Join(", ", Items.Select(s => s.Name)); } }
+
+public sealed class ThemeOption
+{
+    /// <summary>
+    /// A null second theme means a scene theme with its own tags and group. A non-null second makes
+    /// a light/dark colour pair whose Night brush has hard stops at 0.5: the left half fades
+    /// look.Top to look.Bottom and the right half second.Top to second.Bottom.
+    /// </summary>
+    public ThemeOption(string key, string title, Theme look, Theme second, bool custom = false) { Key = key; Title = title; HasScene = second == null; IsCustom = custom; Tags = second == null ? ThemeManager.TagsOf(look) : new[] { "Colors", "Light", "Dark" }; Group = second == null ? ThemeManager.GroupOf(look, custom) : "Colors"; Look = look; Night = second == null ? ThemeManager.CardBrush(look) : Frozen(new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0), GradientStops = { new GradientStop(look.Top, 0.0), new GradientStop(look.Bottom, 0.5), new GradientStop(second.Top, 0.5), new GradientStop(second.Bottom, 1.0) } }); Holo = Frozen(new LinearGradientBrush { StartPoint = new Point(0, 1), EndPoint = new Point(1, 0), GradientStops = { new GradientStop(look.A, 0.0), new GradientStop(look.B, 0.55), new GradientStop(look.C, 1.0) } }); CardBack = Frozen(new SolidColorBrush(look.Bottom)); CardInk = Frozen(new SolidColorBrush(look.Ink)); }
+    public string Key { get; }
+    public string Title { get; }
+    public bool HasScene { get; }
+    public bool IsCustom { get; }
+    public IReadOnlyList<string> Tags { get; init; }
+    public SharedThemeCard Shared { get; init; }
+    public bool IsShared { get { return Shared != null; } }
+    /// <summary>
+    /// True only for a shared card whose Look is still null, so a preview is shown in place of the
+    /// theme.
+    /// </summary>
+    public bool ShowsPreview { get { return Shared != null && Shared.Look == null; } }
+    public bool IsNew { get; init; }
+    /// <summary>
+    /// Null for themes that are not shared, so no byline appears.
+    /// </summary>
+    public string ByLine { get { return Shared == null ? null : "by " + Shared.Theme.By; } }
+    public string Group { get; init; }
+    public int GroupRank { get { return ThemeManager.GroupRank(Group); } }
+    public int Order { get; init; }
+    public Theme Look { get; }
+    public Brush Night { get; }
+    public Brush Holo { get; }
+    public Brush CardBack { get; }
+    public Brush CardInk { get; }
+    /// <summary>
+    /// A frozen brush cannot be changed afterwards, and WPF can share it across threads without
+    /// copying.
+    /// </summary>
+    private static T Frozen<T>(T brush) where T : Freezable { brush.Freeze(); return brush; }
+}
