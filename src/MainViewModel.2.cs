@@ -35,13 +35,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // This runs before the changed check, so every fresh title from the watched station
         // reaches the pending switch, even a repeated one. The matcher lets it tell whether the
         // song there still matches.
-        if (_pendingSwitch is { } watching && watching.StationId == id && outcome == WatchOutcome.Fresh)
+        if (_pendingSwitch is { } watching && watching.StationId == id && outcome == WatchOutcome.Title)
             Follow(watching.WatchedTitle(title, t => AlertMatch.For(Alerts, id).Any(a => AlertMatch.Matches(a, t))));
         if (!changed) return;
 
         // Only a fresh title can mark a hit; anything else clears the mark on every copy of the
         // station.
-        var alert = outcome == WatchOutcome.Fresh ? AlertMatch.For(Alerts, id).FirstOrDefault(a => AlertMatch.Matches(a, title)) : null;
+        var alert = outcome == WatchOutcome.Title ? AlertMatch.For(Alerts, id).FirstOrDefault(a => AlertMatch.Matches(a, title)) : null;
         foreach (var s in CopiesOf(id))
             s.AlertHit = alert?.What ?? "";
         if (alert == null || title is null) return;

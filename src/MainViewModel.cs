@@ -24,7 +24,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private readonly HashSet<string> _favoriteIds;
     private List<Station>? _countryStations;
     private List<Station>? _worldResults;
-    private bool _applyingPreset;
     /// <summary>
     /// Browsing starts by genre until something else is chosen.
     /// </summary>
@@ -48,7 +47,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private string? _worldSearchError;
     private Option<StationSort> _selectedSort;
     private string _streamNote = "";
-    private PlayerState _playerState = PlayerState.Idle;
+    private PlayerState _playerState = PlayerState.Stopped;
     private string _playingArtist = "";
     private ProcessLoopback? _loopback;
     private BandMeter? _meter;

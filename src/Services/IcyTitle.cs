@@ -27,6 +27,56 @@ internal static partial class IcyTitle
 
     private const int MaxRedirects = 5;
 
+    /// <summary>
+    /// What <paramref name="stream"/> is playing now, asked of the stream itself. Not answered where
+    /// the server refuses, redirects too often or out of bounds, or sends no usable <c>icy-metaint</c>:
+    /// such a stream gives no titles to ask for. Answered with a null title where the metadata
+    /// carries none. A connection that fails or times out throws.
+    /// </summary>
+    internal static async Task<(bool Answered, string? Title)> ReadAsync(Uri stream, bool allowLocal, CancellationToken cancel)
+    {
+        var client = allowLocal ? HttpLocal : Http;
+        // The client's timeout covers each request's headers; this one also covers the redirects
+        // and the body, which a live stream never ends on its own.
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancel);
+        limit.CancelAfter(client.Timeout);
+        try
+        {
+            var at = stream;
+            for (var redirects = 0; ; redirects++)
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Get, at);
+                request.Headers.Add("Icy-MetaData", "1");   // without it the server sends audio alone
+                using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, limit.Token).ConfigureAwait(false);
+
+                // Each target is held to the same rule as the first address: a public stream
+                // redirecting to http://192.168.1.1/ is not followed.
+                if ((int)response.StatusCode is 301 or 302 or 303 or 307 or 308 && response.Headers.Location is { } location)
+                {
+                    if (redirects == MaxRedirects || !SafeUrl.TryWeb(new Uri(at, location).AbsoluteUri, out var next, allowLocal))
+                        return (false, null);
+                    at = next;
+                    continue;
+                }
+                if (!response.IsSuccessStatusCode)
+                    return (false, null);
+
+                if (!response.Headers.TryGetValues("icy-metaint", out var values)
+                    || !int.TryParse(values.FirstOrDefault(), out var interval)
+                    || interval is <= 0 or > MaxInterval)
+                    return (false, null);
+
+                await using var body = await response.Content.ReadAsStreamAsync(limit.Token).ConfigureAwait(false);
+                return (true, await ReadTitleAsync(body, interval, limit.Token).ConfigureAwait(false));
+            }
+        }
+        catch (OperationCanceledException e) when (!cancel.IsCancellationRequested)
+        {
+            // Out of time, not called off: a failure, so it is not taken for the caller's own cancel.
+            throw new TimeoutException($"{stream} gave no title within {client.Timeout.TotalSeconds:0} s", e);
+        }
+    }
+
     /// <summary>One record of a metadata frame: a count byte and count*16 bytes of text, waited for whole.</summary>
     internal static async Task<string?> ReadTitleAsync(System.IO.Stream body, int interval, CancellationToken cancel = default)
     {

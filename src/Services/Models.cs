@@ -47,19 +47,8 @@ public enum WatchSort
     Name,
     Changed,
     Location,
-}
-
-/// <summary>
-/// Stopped is first, so a default PlayerState is Stopped.
-/// </summary>
-public enum PlayerState
-{
-    Stopped,
-    Connecting,
-    Buffering,
-    Playing,
-    Failed,
-    Ended,
+    /// <summary>In the order the stations were put on watch.</summary>
+    Added,
 }
 
 /// <summary>One steppable stop in the first-run coach marks.</summary>

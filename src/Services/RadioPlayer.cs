@@ -3,9 +3,6 @@ using LibVLCSharp.Shared;
 
 namespace FMBrowser.Services;
 
-/// <summary>What the player is doing, as far as the window knows.</summary>
-internal enum PlayerState { Stopped, Connecting, Buffering, Playing, Ended, Failed }
-
 /// <summary>
 /// Plays internet radio streams through LibVLC, with an equalizer.
 /// Events are raised on the thread that created the player, which in the app is the UI thread.

@@ -21,6 +21,8 @@ internal static class WatchOrder
     public static IEnumerable<Station> Sort(IEnumerable<Station> stations, WatchSort sort,
         Func<string, DateTime> changed) => sort switch
     {
+        // The watched list is kept in the order stations were put on watch.
+        WatchSort.Added => stations,
         WatchSort.Changed => stations.OrderByDescending(s => changed(s.Id)).ThenBy(s => s.DisplayName, Text),
         WatchSort.Location => stations
             .OrderBy(s => s.CountryName.Length == 0).ThenBy(s => s.CountryName, Text)
