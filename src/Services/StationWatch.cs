@@ -323,10 +323,19 @@ public sealed class StationWatch : IDisposable
             stream = first;
         }
 
-        var (ok, value) = await IcyTitle.ReadAsync(stream, allowLocal, cancel).ConfigureAwait(false);
-        return !ok
-            ? (WatchOutcome.NoTitles, null)
-            : value is null ? (WatchOutcome.NoTitle, null) : (WatchOutcome.Title, value);
+        try
+        {
+            var (ok, value) = await IcyTitle.ReadAsync(stream, allowLocal, cancel).ConfigureAwait(false);
+            return !ok
+                ? (WatchOutcome.NoTitles, null)
+                : value is null ? (WatchOutcome.NoTitle, null) : (WatchOutcome.Title, value);
+        }
+        catch (Exception e) when (e is HttpRequestException or IOException or TimeoutException
+            || e is TaskCanceledException && !cancel.IsCancellationRequested)
+        {
+            // A stream that will not answer is Failed, not a station that says nothing.
+            return (WatchOutcome.Failed, null);
+        }
     }
 
     /// <summary>
