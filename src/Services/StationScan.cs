@@ -23,4 +23,4 @@ public sealed record StationScan(
     IReadOnlyList<string> Names,
     IReadOnlyList<string> Genres,
     string? CountryCode, string? State,
-    Tuning Frequency);
+    Tuning? Frequency);
