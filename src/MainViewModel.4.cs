@@ -19,7 +19,6 @@ using FMBrowser.Models;
 using FMBrowser.Services;
 using Wpf.Ui.Controls;
 using Wpf.Ui.Appearance;
-using Windows.Foundation;
 
 namespace FMBrowser;
 

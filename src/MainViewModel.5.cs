@@ -159,9 +159,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
-    /// <summary>Back to the first preset.</summary>
+    /// <summary>Back to the catalog's first preset, the flat one.</summary>
     [RelayCommand]
-    private void ResetEqualizer() => SelectedPreset = Presets[0];
+    private void ResetEqualizer() => SelectedPreset = EqPresets.All[0].Name;
 
     /// <summary>The short list of presets for quick choice.</summary>
     public IReadOnlyList<string> QuickPresets { get; } = AudioFx.QuickPresets;

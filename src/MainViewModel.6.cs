@@ -353,11 +353,18 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         ThemeOptions.Clear();
         int index = 0;
+        // A library card: keyed by its name, which is what the settings and ThemeManager.Apply take.
+        void AddTheme(Theme theme, bool custom) =>
+            ThemeOptions.Add(new ThemeOption(theme.Name, theme.Name, theme, null, custom) { Order = index++ });
         ThemeOptions.Add(new(
             "Windows", "Match Windows", ThemeManager.NeonOrbit, ThemeManager.Daylight, false) { Order = index++ });
         foreach (Theme p in ThemeManager.All) AddTheme(p, false);
         foreach (Theme p in ThemeManager.Custom) AddTheme(p, true);
         List<string> own = ThemeManager.Custom.Select(t => t.Name).ToList();
+        // A shared theme already installed is one of the library's cards now.
+        foreach (SharedThemeCard card in GalleryCards)
+            card.Hidden = ThemeGallery.IsInstalled(card.Theme.Id, card.Theme.Name,
+                _settings.InstalledSharedNames, _settings.InstalledSharedThemes, own);
         // Every card a site has sent, tagged "New" and "Shared" as well as with the tags
         // it arrived with.
         foreach (SharedThemeCard card in GalleryCards.Where(c => !c.Hidden))
@@ -392,7 +399,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             ..themes.SelectMany(o => o.Tags).Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(ThemeManager.GroupRank)
                 .ThenBy(t => t, StringComparer.CurrentCultureIgnoreCase)
-                .Select(t => new ThemeTag(t)),
+                .Select(t => new ThemeTag(t, themes.Count(o => o.Tags.Contains(t, StringComparer.OrdinalIgnoreCase)),
+                    _themeTagsOn.Contains(t))),
         ];
         ThemeTags = tagCards;
         // Drops filter tags that no longer have a chip, since a vanished tag would stay on with

@@ -120,7 +120,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         try
         {
             // Only custom themes are written as owned by their maker.
-            File.WriteAllBytes(path, ThemeFile.WriteFile(theme, ownedByMaker: ThemeManager.IsCustom(theme)));
+            File.WriteAllBytes(path, ThemeFile.WriteFile(theme, includeMaker: ThemeManager.IsCustom(theme)));
             ThemeMessage = $"Exported “{theme.Name}” to {Path.GetFileName(path)}.";
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)

@@ -497,7 +497,7 @@ public sealed partial class MainViewModel
     [RelayCommand]
     private void OpenGalleryTerms()
     {
-        OpenLink("https://radio-maker.example/fmbrowser/gallery-terms/");
+        OpenLink(ThemeGallery.TermsUrl);
     }
 
     /// <summary>Pick up the watched stations and start checking them.</summary>

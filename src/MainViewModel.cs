@@ -10,6 +10,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FMBrowser.Models;
 using FMBrowser.Services;
+using Wpf.Ui.Controls;
 
 namespace FMBrowser;
 
@@ -102,11 +103,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     // Themes.
     private ListCollectionView _themeView;
-    private IReadOnlyList<ThemeTag> _themeTags = [];
+    [ObservableProperty] private IReadOnlyList<ThemeTag> _themeTags = [];
     private readonly HashSet<string> _themeTagsOn = [];
     private bool _keepingThemeSelection;
     private string? _themeSearch;
-    private string? _themeMessage;
+    [ObservableProperty] private string _themeMessage = "";
 
     private bool _disposed;
 
@@ -150,7 +151,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private bool _equalizerEnabled;
     private bool _equalizerOpen;
     private bool _showStationArt = true;
-    private bool _isMini;
+    [ObservableProperty] private bool _isMini;
     private bool _miniOnTop;
     private double _volume = 80;
     private string _status = "Loading...";
@@ -163,11 +164,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private bool _themeMakerOpen;
     private bool _themeEditorOpen;
     private bool _keepThemeSynced;
-    private ThemeEditor? _themeEditor;
+    [ObservableProperty] private ThemeEditor? _themeEditor;
     private bool _themePickerOpen;
-    private ThemeOption? _selectedTheme;
+    [ObservableProperty] private ThemeOption? _selectedTheme;
     private bool _settingsOpen;
-    private SettingsTab _settingsTab;
     private string _profileIdText = "";
     private bool _galleryBusy;
     private SharedThemeCard? _reportingCard;
@@ -184,4 +184,145 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public ObservableCollection<WatchAlert> Alerts { get; }
 
     public event Action? BringForwardRequested;
+
+    // The pages, the compact forms and the station editor.
+    [ObservableProperty] private DockSide _docked;
+    [ObservableProperty] private bool _isMiniOnTop;
+    [ObservableProperty] private bool _isThemesOpen;
+    [ObservableProperty] private bool _isSettingsOpen;
+    [ObservableProperty] private bool _isStationEditorOpen;
+    [ObservableProperty] private bool _canFindStream;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(EditorTitle)), NotifyPropertyChangedFor(nameof(IsEditingStation))]
+    private Station? _editingStation;
+    [ObservableProperty] private bool _isFindStep;
+    [ObservableProperty] private bool _editorChecking;
+    [ObservableProperty] private string _editorUrl = "";
+    [ObservableProperty] private string _editorName = "";
+    [ObservableProperty] private string _editorGenres = "";
+    [ObservableProperty] private string _editorCountryCode = "";
+    [ObservableProperty] private string _editorPlace = "";
+    [ObservableProperty] private string _editorWebsite = "";
+    [ObservableProperty] private string _editorLogo = "";
+    [ObservableProperty] private string _editorFrequency = "";
+    [ObservableProperty] private string _editorBand = "FM";
+    [ObservableProperty] private string _editorProblem = "";
+    [ObservableProperty] private bool _isThemeDeleteArmed;
+    [ObservableProperty] private string? _galleryStatus;
+    [ObservableProperty] private string _sendLogsText = "Send logs";
+
+    /// <summary>Whether the theme on show came from the gallery, so it can be reported.</summary>
+    public bool CanReportTheme => SharedIdOfShowing() is not null;
+
+    /// <summary>The status line before anything has played.</summary>
+    private static string NowPlayingText() => "Pick a station to listen to.";
+
+    /// <summary>
+    /// Everything the window shows, restored from the saved settings. Made on the window's
+    /// thread: the player raises its events on the thread that created it.
+    /// </summary>
+    public MainViewModel(AppSettings settings)
+    {
+        _settings = settings;
+        _api = new RadioBrowserClient();
+        _player = new RadioPlayer();
+        _favoriteIds = [.. settings.Favorites.Select(s => s.Id)];
+        _watchedIds = [];
+        _watchInfo = [];
+        _countryStations = [];
+        _worldResults = [];
+        // The first look for shared themes comes a minute after the start.
+        _sharedWatch = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+        foreach (var station in settings.Favorites.Concat(settings.Recent).Concat(settings.MyStations))
+            station.IsFavorite = !IsNotFavorite(station);
+
+        Alerts = [];
+        Countries = [];
+        AlertActionChoices =
+        [
+            new(AlertAction.Notify, "Just tell me"),
+            new(AlertAction.SwitchNow, "Switch to it now"),
+            new(AlertAction.SwitchAfterSong, "Switch when my song ends"),
+        ];
+        NavItems =
+        [
+            new(NavKind.All, "All stations", "All", SymbolRegular.Globe24),
+            new(NavKind.Favorites, "Favorites", "Favorites", SymbolRegular.Star24),
+            new(NavKind.Recent, "Recently played", "Recent", SymbolRegular.History24),
+            new(NavKind.Mine, "My stations", "Mine", SymbolRegular.Person24),
+            new(NavKind.Watching, "Watching", "Watching", SymbolRegular.Eye24),
+        ];
+        ThemesItem = new(NavKind.Themes, "Themes", "Themes", SymbolRegular.PaintBrush24);
+        SettingsItem = new(NavKind.Settings, "Settings", "Settings", SymbolRegular.Settings24);
+        PageItems = [ThemesItem, SettingsItem];
+        Sorts =
+        [
+            new(StationSort.Popular, "Most popular"),
+            new(StationSort.Trending, "Trending"),
+            new(StationSort.Name, "Name"),
+            new(StationSort.Bitrate, "Bitrate"),
+        ];
+        _selectedSort = Sorts.FirstOrDefault(IsCurrentSort) ?? Sorts[0];
+        _browseBy = settings.BrowseBy;
+        Presets = [CustomPreset, .. EqPresets.All.Select(p => p.Name)];
+        Bands = _player.BandFrequencies.Select(MakeBand).ToList();
+        FoundStreams = [];
+        FoundNames = [];
+        FoundLogos = [];
+        GenreChoices = [];
+        Credits =
+        [
+            new("LibVLC and LibVLCSharp", "Playback", "LGPL 2.1 or later", "https://www.videolan.org/vlc/libvlc.html"),
+            new("CommunityToolkit.Mvvm", "The view model's plumbing", "MIT", "https://github.com/CommunityToolkit/dotnet"),
+            new("Radio Browser", "The directory of stations", "Public domain", "https://www.radio-browser.info/"),
+            new("FCC licence data", "US frequencies by call sign", "Public record", "https://www.fcc.gov/media/radio/fm-query"),
+        ];
+        ReportChoices = [.. ThemeGallery.ReportReasons.Select(r => new ReportChoice(r.Reason, r.Words))];
+        Coach = new Coach();
+        Coach.Finished += CoachFinished;
+        Updates = new UpdateCheck(settings.CheckForUpdates);
+        // The check runs on a timer's thread; its news is shown on the window's.
+        Updates.Changed += () => Application.Current?.Dispatcher.BeginInvoke(OnUpdateChanged);
+
+        // The equalizer as it was left, written with the preset guard held so that no hook turns
+        // the preset to Custom on the way; then given to the player once.
+        _applyingPreset = true;
+        SelectedPreset = settings.EqualizerPreset;
+        Preamp = settings.Preamp;
+        for (var i = 0; i < Bands.Count && i < settings.Bands.Length; i++)
+            Bands[i].Value = settings.Bands[i];
+        IsEqualizerOn = settings.EqualizerOn;
+        IsEqualizerLinked = settings.EqualizerLinked;
+        _applyingPreset = false;
+        ApplyEqualizer();
+        // The volume first: a volume above zero un-mutes.
+        Volume = settings.Volume;
+        IsMuted = settings.Muted;
+        IsMiniOnTop = settings.MiniOnTop;
+        IsMini = settings.MiniMode;
+        if (settings.DockSide is not DockSide.None) Docked = settings.DockSide;
+
+        ThemeOptions = [];
+        RebuildThemeOptions();
+        _keepingThemeSelection = true;
+        SelectedTheme = ThemeOptions.FirstOrDefault(IsCurrentTheme);
+        _keepingThemeSelection = false;
+        NowPlaying = "";
+        Problem = "";
+        NowPlayingStation = settings.Recent.FirstOrDefault(IsLastStation);
+        UpdateGaugeCaption();
+
+        _player.StateChanged += OnPlayerState;
+        _player.NowPlayingChanged += SetNowPlaying;
+        ThemeManager.Changed += RaiseThemeChanged;
+        StartAlerts();
+        StartWatch();
+        if (ShouldOnboard) Coach.Start();
+    }
+
+    /// <summary>The logos of the stations a list shows, fetched as the list changes.</summary>
+    partial void OnStationsChanged(IReadOnlyList<Station> value)
+    {
+        foreach (var station in value)
+            _ = LogoCache.Shared.LoadAsync(station);
+    }
 }

@@ -31,6 +31,9 @@ public sealed partial class SharedThemeCard : ObservableObject
     public string TagsShown => string.Join("  ·  ", Theme.Tags);
     public Services.Theme? Look { get; set; }
 
+    /// <summary>Installed already, so the gallery doesn't offer it again.</summary>
+    public bool Hidden { get; set; }
+
     public override string ToString() => Theme.ToString();
 }
 

@@ -378,8 +378,8 @@ public static class ThemeFile
             return new Theme(name,
                 built[0], built[1], built[2], built[3], built[4], built[5], built[6],
                 built[7], built[8], built[9], built[10], built[11], light,
-                sky: background == "sky", camo: background == "camo", flag: background == "flag", camoShade: camoShade,
-                maker: maker ?? Maker(null, null), background == "picture", images: images, tags: tags);
+                Sky: background == "sky", Camo: background == "camo", Flag: background == "flag", CamoShade: camoShade,
+                Maker: maker ?? Maker(null, null), background == "picture", Images: images, Tags: tags);
         }
     }
 
@@ -415,7 +415,7 @@ public static class ThemeFile
         // A link that isn't plain https is dropped, never repaired -- "javascript:" must not survive as "0" or "https:///".
         var link = url is not null && SafeUrl.TryWeb(url, out var uri, false) && uri.Scheme == Uri.UriSchemeHttps ? uri.AbsoluteUri : "";
         // A maker with no name gets no link even if one was given, and always the default line.
-        return new(name ?? "You", name is null ? "" : link, "pack://application:,,,/Assets/icon.png", name is { } ? CleanLine(line) ?? DefaultLine : DefaultLine, null);
+        return new(name ?? "You", name is null ? "" : link, ThemeMaker.ProgramIcon, name is { } ? CleanLine(line) ?? DefaultLine : DefaultLine, null);
     }
 
     /// <summary>

@@ -85,7 +85,8 @@ public static class ThemeGallery
 
     // ── reading the gallery ───────────────────────────────────────────────
 
-    public static async Task<GalleryPage> ListAsync(string? query, string? tag, bool popular, int page, CancellationToken cancel)
+    public static async Task<GalleryPage> ListAsync(string? query = null, string? tag = null, bool popular = false, int page = 1,
+                                                   CancellationToken cancel = default)
     {
         var url = $"{Service}?list&sort={(popular ? "popular" : "new")}&page={page}";
         // The query is trimmed before escaping, but the tag is sent as given.
@@ -96,7 +97,7 @@ public static class ThemeGallery
 
     // null when the thumbnail is gone or somebody swapped it for something
     // that isn't an image — nothing is shown then, and never anything else.
-    public static async Task<byte[]?> PreviewAsync(long id, CancellationToken cancel)
+    public static async Task<byte[]?> PreviewAsync(long id, CancellationToken cancel = default)
     {
         var bytes = await GetBytes($"{Service}?preview={id}", MaxPreview, cancel);
         // A null from Check means the bytes pass.
@@ -106,17 +107,23 @@ public static class ThemeGallery
     /// <summary>
     /// 8 &lt;&lt; 20 is 8 MiB, enough for a theme file carrying its pictures.
     /// </summary>
-    public static async Task<Theme> DownloadAsync(long id, CancellationToken cancel) =>
+    public static async Task<Theme> DownloadAsync(long id, CancellationToken cancel = default) =>
         ThemeFile.ReadFile(await GetBytes($"{Service}?file={id}", 8 << 20, cancel));
 
-    public static Task ReportAsync(long id, string reason, string words, CancellationToken cancel) =>
+    /// <summary>
+    /// The same theme file as DownloadAsync, fetched only to draw its card: it is not counted as an install.
+    /// </summary>
+    public static async Task<Theme> LookAsync(long id, CancellationToken cancel = default) =>
+        ThemeFile.ReadFile(await GetBytes($"{Service}?file={id}", 8 << 20, cancel, countsInstall: false));
+
+    public static Task ReportAsync(long id, string reason, string? words, CancellationToken cancel = default) =>
         PostJson($"{Service}?report={id}", new { reason, words }, null, cancel);
 
-    public static Task SendCodeAsync(string email, CancellationToken cancel) =>
+    public static Task SendCodeAsync(string email, CancellationToken cancel = default) =>
         PostJson(Service + "?code", new { email }, null, cancel);
 
     // The returned sharer is saved before anything else is told about it.
-    public static async Task<Sharer> VerifyAsync(string email, string code, string by, CancellationToken cancel)
+    public static async Task<Sharer> VerifyAsync(string email, string code, string by, CancellationToken cancel = default)
     {
         var reply = await PostJson(Service + "?verify", new { email, code, by }, null, cancel);
         var token = reply.RootElement.TryGetProperty("token", out var tok) ? tok.GetString() : null;
@@ -132,14 +139,14 @@ public static class ThemeGallery
 
     // Returns the new theme's number.
     public static async Task<long> UploadAsync(Sharer sharer, Theme theme, byte[] preview, string? line,
-                                               IReadOnlyList<string> tags, CancellationToken cancel)
+                                               IReadOnlyList<string> tags, CancellationToken cancel = default)
     {
         using var form = new MultipartFormDataContent
         {
-            { new StringContent("1"), "terms" },
+            { new StringContent(TermsVersion), "terms" },
             { new StringContent(line ?? ""), "line" },
             { new StringContent(string.Join(", ", tags)), "tags" },
-            { new ByteArrayContent(ThemeFile.WriteFile(theme, pictures: true)), "theme", "theme.fmtheme" },
+            { new ByteArrayContent(ThemeFile.WriteFile(theme, includeMaker: true)), "theme", "theme.fmtheme" },
             { new ByteArrayContent(preview), "preview", "preview.png" },
         };
         using var reply = await Send(HttpMethod.Post, Service + "?upload", form, sharer, cancel);
@@ -282,9 +289,9 @@ public static class ThemeGallery
     }
 
     // A picture to look at, rather than a reply to pick apart.
-    static async Task<byte[]> GetBytes(string url, int max, CancellationToken cancel)
+    static async Task<byte[]> GetBytes(string url, int max, CancellationToken cancel, bool countsInstall = true)
     {
-        var (status, bytes) = await Request(HttpMethod.Get, url, null, null, max, cancel);
+        var (status, bytes) = await Request(HttpMethod.Get, url, null, null, max, cancel, countsInstall);
         // On success the bytes are returned raw, with no JSON or "ok" check.
         if (status is < 200 or >= 300) throw new GalleryException(ErrorOf(Encoding.UTF8.GetString(bytes), status));
         return bytes;

@@ -106,7 +106,8 @@ public static class ThemeManager
     {
         Name = "Neon Orbit",
         Top = C(0x1B115E), Mid = C(0x0B0A36), Bottom = C(0x070618),
-        A = C(0x2DE2FF), B = C(0xB196FF),
+        A = C(0x2DE2FF), B = C(0xB196FF), C = C(0xFF3DF0),
+        Card = C(0x121433),
         Stroke = C(0xA1A0EB), Ink = C(0xF2F4FF),
         InkSoft = C(0xCED1FF), InkFaint = C(0x9EA4E7),
         InkAccent = C(0x9FE6FF)
@@ -120,7 +121,10 @@ public static class ThemeManager
         Picture = false,
         Images = Rings("Daylight"),
         Top = C(0xFFFFFF), Mid = C(0xEDF1FF), Bottom = C(0xC8D3FF),
-        A = C(0x2687D6), B = C(0x6B58C8),
+        A = C(0x2687D6), B = C(0x6B58C8), C = C(0xFF3DF0),
+        // A light card: Map gives the dial face Mix(Card, B) on a light theme, and Orbit's own dark
+        // card under this ink would fail the legibility check.
+        Card = C(0xFFFFFF),
         Stroke = C(0x8E9AD6),
         Ink = C(0x1A1F3D), InkSoft = C(0x3D4470),
         InkFaint = C(0x70789E), InkAccent = C(0x1A6FA8)

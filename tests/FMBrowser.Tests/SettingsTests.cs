@@ -5,6 +5,7 @@ using FMBrowser.Services;
 namespace FMBrowser.Tests;
 
 /// <summary>What the program keeps on disk: the settings file and the cached directory answers.</summary>
+[Collection("The data folder")]
 public sealed class SettingsTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("fmbrowser-").FullName;
