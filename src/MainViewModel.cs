@@ -208,7 +208,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string _editorProblem = "";
     [ObservableProperty] private bool _isThemeDeleteArmed;
     [ObservableProperty] private string? _galleryStatus;
-    [ObservableProperty] private string _sendLogsText = "Send logs";
+    [ObservableProperty] private string _sendLogsText = "";
 
     /// <summary>Whether the theme on show came from the gallery, so it can be reported.</summary>
     public bool CanReportTheme => SharedIdOfShowing() is not null;

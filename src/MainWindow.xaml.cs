@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Windows;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using LibVLCSharp.Shared;
@@ -9,6 +10,7 @@ using Wpf.Ui;
 using Wpf.Ui.Controls;
 using FMBrowser.Models;
 using FMBrowser.Services;
+using FMBrowser.Views;
 
 namespace FMBrowser;
 
@@ -59,4 +61,78 @@ public sealed class ThemeOption
     /// copying.
     /// </summary>
     private static T Frozen<T>(T brush) where T : Freezable { brush.Freeze(); return brush; }
+}
+
+/// <summary>
+/// The main window: browsing by country, category and search, the station tiles and the player bar,
+/// all bound to the one view model. The pages, the equalizer and the walkthrough are hosted here and
+/// shown as the view model opens them.
+/// </summary>
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// The room one tile takes across: its Width (220) and its Margin (6 each side) in MainWindow.xaml.
+    /// </summary>
+    private const double TileSlot = 232;
+
+    private readonly MainViewModel _vm;
+
+    /// <summary>Builds the window on the view model and starts the title icon and the logo.</summary>
+    public MainWindow(MainViewModel vm)
+    {
+        InitializeComponent();
+        DataContext = _vm = vm;
+        TitleIcon.Animate(AppIcon);
+        Loaded += (_, _) => TitleLogo.PlayOnce();
+    }
+
+    /// <summary>
+    /// As many tile columns as fit beside the list's scroll bar, at least one. At 1000 wide with a
+    /// 17 wide scroll bar, (1000 - 17) / 232 gives 4 columns.
+    /// </summary>
+    private void OnTilesSizeChanged(object sender, SizeChangedEventArgs e)
+    {
+        // The tiles are collapsed, and 0 wide, while the Watching list shows; the columns then stay
+        // as they were.
+        if (e.NewSize.Width <= 0) return;
+        _vm.TileColumns = Math.Max(1, (int)((e.NewSize.Width - SystemParameters.VerticalScrollBarWidth) / TileSlot));
+    }
+
+    /// <summary>A click on a tile gives it the keyboard, which selects its station.</summary>
+    private void OnTileMouseDown(object sender, MouseButtonEventArgs e) => ((UIElement)sender).Focus();
+
+    /// <summary>
+    /// The tile with the keyboard, or one of its buttons, is the selected station: the one Space plays
+    /// when nothing is playing.
+    /// </summary>
+    private void OnTileFocused(object sender, KeyboardFocusChangedEventArgs e)
+    {
+        if (((FrameworkElement)sender).DataContext is Station station) _vm.SelectedStation = station;
+    }
+
+    /// <summary>
+    /// The player's keys, as in the mini player and the side panel. A text box keeps Space, M and E
+    /// for typing, and a focused button keeps Space for its own click.
+    /// </summary>
+    private void OnPreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        var typing = Keyboard.FocusedElement is TextBoxBase;
+        switch (e.Key)
+        {
+            case Key.M when Keyboard.Modifiers == ModifierKeys.Control: _vm.ToggleMiniCommand.Execute(null); break;
+            case Key.M when Keyboard.Modifiers == ModifierKeys.None && !typing: _vm.ToggleMuteCommand.Execute(null); break;
+            case Key.E when Keyboard.Modifiers == ModifierKeys.None && !typing: _vm.ToggleEqualizerPanelCommand.Execute(null); break;
+            // ButtonBase covers the toggle buttons and check boxes of the hosted pages too.
+            case Key.Space when typing || Keyboard.FocusedElement is ButtonBase: return;
+            case Key.Space:
+            case Key.Pause:
+            case Key.MediaPlayPause:
+            case Key.Play: _vm.TogglePlayCommand.Execute(null); break;
+            case Key.MediaStop: _vm.StopCommand.Execute(null); break;
+            case Key.MediaNextTrack: _vm.NextStationCommand.Execute(null); break;
+            case Key.MediaPreviousTrack: _vm.PreviousStationCommand.Execute(null); break;
+            default: return;
+        }
+        e.Handled = true;
+    }
 }
