@@ -68,13 +68,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// </summary>
     private void UpdateMeters()
     {
-        // Floating, the rack shows only in the full window with the equalizer open. Docked left or
-        // right, it lives in the popup. Docked top or bottom, it is the open panel.
+        // Floating, the rack shows only in the full window with the equalizer open. Docked top or
+        // bottom, it lives in the dock bar's popup. Docked left or right, it is the side panel's
+        // open drawer.
         bool shown = Docked switch
         {
             DockSide.None => !IsMini && IsEqualizerOpen,
-            DockSide.Left or DockSide.Right => IsEqualizerPopupOpen,
-            _ => IsEqualizerOpen, // Top or Bottom panel
+            DockSide.Top or DockSide.Bottom => IsEqualizerPopupOpen,
+            _ => IsEqualizerOpen, // Left or Right panel
         };
         // Once disposed, this never starts capture again.
         bool want = ShowLevels && IsLive && shown && !_disposed;
