@@ -5,6 +5,8 @@ using System.Net.Sockets;
 using System.Text;
 using FMBrowser.Services;
 
+using static FMBrowser.Tests.LoopbackServer;
+
 namespace FMBrowser.Tests;
 
 /// <summary>The now-playing title, read from a loopback ICY stream served by the test.</summary>
@@ -17,14 +19,14 @@ public sealed class IcyTitleTests
     [Fact]
     public async Task ReadsTheTitleTheStreamSends()
     {
-        using var server = new Server(_ => Icy);
+        using var server = new LoopbackServer(_ => Icy);
         Assert.Equal((true, "Artist - Song"), await IcyTitle.ReadAsync(server.At("/live"), true, CancellationToken.None));
     }
 
     [Fact]
     public async Task FollowsARedirectToAnotherPath()
     {
-        using var server = new Server(path => path == "/live" ? Icy : Response("302 Found", "Location: /live", []));
+        using var server = new LoopbackServer(path => path == "/live" ? Icy : Response("302 Found", "Location: /live", []));
         Assert.Equal((true, "Artist - Song"), await IcyTitle.ReadAsync(server.At("/old"), true, CancellationToken.None));
     }
 
@@ -38,7 +40,7 @@ public sealed class IcyTitleTests
     [InlineData("302 Found", "Location: /again")]                 // redirects without end
     public async Task AStreamWithoutUsableMetadataIsNotAnswered(string status, string header)
     {
-        using var server = new Server(_ => Response(status, header, new byte[64]));
+        using var server = new LoopbackServer(_ => Response(status, header, new byte[64]));
         Assert.Equal((false, null), await IcyTitle.ReadAsync(server.At("/live"), true, CancellationToken.None));
     }
 
@@ -46,45 +48,8 @@ public sealed class IcyTitleTests
     public async Task AStreamNobodyServesThrows()
     {
         Uri gone;
-        using (var server = new Server(_ => Icy))
+        using (var server = new LoopbackServer(_ => Icy))
             gone = server.At("/live");
         await Assert.ThrowsAsync<HttpRequestException>(() => IcyTitle.ReadAsync(gone, true, CancellationToken.None));
-    }
-
-    private static byte[] Response(string status, string header, byte[] body) =>
-        [.. Encoding.ASCII.GetBytes($"HTTP/1.0 {status}\r\n{header}\r\n\r\n"), .. body];
-
-    /// <summary>A loopback server that answers each request, one at a time, with the bytes for its path.</summary>
-    private sealed class Server : IDisposable
-    {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-
-        public Server(Func<string, byte[]> answer)
-        {
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    while (true)
-                    {
-                        using var client = await _listener.AcceptTcpClientAsync();
-                        var stream = client.GetStream();
-                        using var reader = new StreamReader(stream, Encoding.ASCII, leaveOpen: true);
-                        var path = (await reader.ReadLineAsync())?.Split(' ')[1] ?? "/";
-                        while (await reader.ReadLineAsync() is { Length: > 0 }) { }
-                        await stream.WriteAsync(answer(path));
-                    }
-                }
-                catch (Exception e) when (e is SocketException or ObjectDisposedException or IOException)
-                {
-                    // Stopped, or the reader hung up first.
-                }
-            });
-        }
-
-        public Uri At(string path) => new($"http://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}{path}");
-
-        public void Dispose() => _listener.Stop();
     }
 }

@@ -50,7 +50,7 @@ public sealed class OwnStationTests
     [InlineData("HTTP/1.0 200 OK\r\nContent-Type: image/png", "image/png", false)]
     public async Task ChecksWhatTheAddressSends(string head, string? said, bool isAStation)
     {
-        using var server = new Server(_ => Encoding.ASCII.GetBytes(head + "\r\n\r\n" + Page));
+        using var server = new LoopbackServer(_ => Encoding.ASCII.GetBytes(head + "\r\n\r\n" + Page));
 
         var (problem, station) = await MyStations.CheckAsync(server.At("/"));
 
@@ -63,7 +63,7 @@ public sealed class OwnStationTests
     public async Task AnAddressNobodyServesIsAProblem()
     {
         Uri gone;
-        using (var server = new Server(_ => []))
+        using (var server = new LoopbackServer(_ => []))
             gone = server.At("/live");
 
         var (problem, station) = await MyStations.CheckAsync(gone);
@@ -75,7 +75,7 @@ public sealed class OwnStationTests
     [Fact]
     public async Task ScansAStationsPageForItsStreamLogoNameAndFrequency()
     {
-        using var server = new Server(path => Encoding.UTF8.GetBytes(
+        using var server = new LoopbackServer(path => Encoding.UTF8.GetBytes(
             "HTTP/1.0 200 OK\r\nContent-Type: text/html; charset=utf-8\r\n\r\n" + Page));
         var host = server.At("/").Authority;
         List<string> said = [];
@@ -96,7 +96,7 @@ public sealed class OwnStationTests
     [Fact]
     public async Task AStreamAnswersForItself()
     {
-        using var server = new Server(_ => Encoding.ASCII.GetBytes(
+        using var server = new LoopbackServer(_ => Encoding.ASCII.GetBytes(
             "HTTP/1.0 200 OK\r\nContent-Type: audio/aac\r\nicy-name: Smooth 97.3\r\nicy-genre: Soul/Jazz\r\n\r\n" + new string('x', 64)));
 
         var scan = await StreamFinder.ScanAsync(server.At("/live"), "", "", new RadioBrowserClient(),
@@ -113,39 +113,5 @@ public sealed class OwnStationTests
     private sealed class Said(List<string> lines) : IProgress<string>
     {
         public void Report(string value) => lines.Add(value);
-    }
-
-    /// <summary>A loopback server that answers each request, one at a time, with the bytes for its path.</summary>
-    private sealed class Server : IDisposable
-    {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-
-        public Server(Func<string, byte[]> answer)
-        {
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    while (true)
-                    {
-                        using var client = await _listener.AcceptTcpClientAsync();
-                        var stream = client.GetStream();
-                        using var reader = new StreamReader(stream, Encoding.ASCII, leaveOpen: true);
-                        var path = (await reader.ReadLineAsync())?.Split(' ')[1] ?? "/";
-                        while (await reader.ReadLineAsync() is { Length: > 0 }) { }
-                        await stream.WriteAsync(answer(path));
-                    }
-                }
-                catch (Exception e) when (e is SocketException or ObjectDisposedException or IOException)
-                {
-                    // Stopped, or the reader hung up first.
-                }
-            });
-        }
-
-        public Uri At(string path) => new($"http://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}{path}");
-
-        public void Dispose() => _listener.Stop();
     }
 }

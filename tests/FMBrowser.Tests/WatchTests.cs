@@ -25,7 +25,7 @@ public sealed class WatchTests
     [InlineData("/radio.pls", "/radio.pls /live")]   // the playlist's File1 is the stream read
     public async Task ReadsTheTitleOutOfTheStream(string address, string requests)
     {
-        using var server = new Server();
+        using var server = new LoopbackServer();
         server.Paths["/live"] = Icy;
         server.Paths["/radio.pls"] = Playlist(server.At("/live"));
         Assert.Equal((WatchOutcome.Title, "Artist - Song"), await Check(server.At(address)));
@@ -37,7 +37,7 @@ public sealed class WatchTests
     {
         // The page names the mount /live: looked for at the playlist's own address (mount
         // /radio.pls) it would match nothing and the answer would stay NoTitles.
-        using var server = new Server();
+        using var server = new LoopbackServer();
         server.Paths["/radio.pls"] = Playlist(server.At("/live"));
         server.Paths["/live"] = Response("Content-Type: audio/mpeg", new byte[64]);
         server.Paths["/status-json.xsl"] = Response("Content-Type: application/json", Encoding.UTF8.GetBytes(
@@ -52,7 +52,7 @@ public sealed class WatchTests
     public async Task AStationNothingAnswersForFails(string path)
     {
         Uri gone;
-        using (var server = new Server())
+        using (var server = new LoopbackServer())
             gone = server.At(path);
         Assert.Equal((WatchOutcome.Failed, null), await Check(gone));
     }
@@ -140,49 +140,5 @@ public sealed class WatchTests
     private static byte[] Playlist(Uri entry) =>
         Response("Content-Type: audio/x-scpls", Encoding.ASCII.GetBytes($"[playlist]\nFile1={entry}\nNumberOfEntries=1\n"));
 
-    private static byte[] Response(string header, byte[] body, string status = "200 OK") =>
-        [.. Encoding.ASCII.GetBytes($"HTTP/1.0 {status}\r\n{header}\r\n\r\n"), .. body];
-
-    /// <summary>
-    /// A loopback server that answers each request, one at a time, with the bytes set for its
-    /// path (404 for any other), and notes the paths asked for in order.
-    /// </summary>
-    private sealed class Server : IDisposable
-    {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-
-        public Dictionary<string, byte[]> Paths { get; } = [];
-
-        public ConcurrentQueue<string> Requests { get; } = [];
-
-        public Server()
-        {
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                try
-                {
-                    while (true)
-                    {
-                        using var client = await _listener.AcceptTcpClientAsync();
-                        var stream = client.GetStream();
-                        using var reader = new StreamReader(stream, Encoding.ASCII, leaveOpen: true);
-                        var path = (await reader.ReadLineAsync())?.Split(' ')[1] ?? "/";
-                        while (await reader.ReadLineAsync() is { Length: > 0 }) { }
-                        Requests.Enqueue(path);
-                        await stream.WriteAsync(Paths.TryGetValue(path, out var answer)
-                            ? answer : Response("Content-Length: 0", [], "404 Not Found"));
-                    }
-                }
-                catch (Exception e) when (e is SocketException or ObjectDisposedException or IOException)
-                {
-                    // Stopped, or the reader hung up first.
-                }
-            });
-        }
-
-        public Uri At(string path) => new($"http://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}{path}");
-
-        public void Dispose() => _listener.Stop();
-    }
+    private static byte[] Response(string header, byte[] body) => LoopbackServer.Response("200 OK", header, body);
 }
