@@ -122,9 +122,9 @@ public static class ThemeManager
         Images = Rings("Daylight"),
         Top = C(0xFFFFFF), Mid = C(0xEDF1FF), Bottom = C(0xC8D3FF),
         A = C(0x2687D6), B = C(0x6B58C8), C = C(0xFF3DF0),
-        // A light card: Map gives the dial face Mix(Card, B) on a light theme, and Orbit's own dark
-        // card under this ink would fail the legibility check.
-        Card = C(0xFFFFFF),
+        // Orbit's near-white rather than its dark card fill: a light theme draws its cards and dial
+        // face from Card, under this dark ink.
+        Card = C(0xEBF5FF),
         Stroke = C(0x8E9AD6),
         Ink = C(0x1A1F3D), InkSoft = C(0x3D4470),
         InkFaint = C(0x70789E), InkAccent = C(0x1A6FA8)
