@@ -23,7 +23,7 @@ public enum SendLogsOutcome
 public static class CrashReporter
 {
     /// <summary>The maker's support address; the logs are posted here.</summary>
-    private const string LiveService = "https://fmbrowser.example/support/logs/";
+    private static readonly Uri Service = new("https://fmbrowser.example/support/logs/");
 
     /// <summary>Only the newest files are sent (one per day), so a years-old log folder
     /// doesn't become a huge upload.</summary>
@@ -41,16 +41,6 @@ public static class CrashReporter
     /// <summary>Where the choice about crash reports is kept between runs: "on" or "off".</summary>
     private static readonly string ChoiceFile = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FMBrowser", "crash-reports.txt");
-
-    /// <summary>
-    /// The support address. FMBROWSER_SUPPORT_URL replaces it only when it's an http(s) address on
-    /// loopback, so a test or a try can point it at this machine (http://127.0.0.1:5000/logs/) but a
-    /// real address can never be smuggled in.
-    /// </summary>
-    private static Uri Service =>
-        Environment.GetEnvironmentVariable("FMBROWSER_SUPPORT_URL") is { } local
-        && Uri.TryCreate(local, UriKind.Absolute, out var uri)
-        && uri.Scheme is "http" or "https" && uri.IsLoopback ? uri : new Uri(LiveService);
 
     /// <summary>
     /// Whether crash reports go to the maker without asking: null until the user has chosen,
