@@ -399,7 +399,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             ..themes.SelectMany(o => o.Tags).Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(ThemeManager.GroupRank)
                 .ThenBy(t => t, StringComparer.CurrentCultureIgnoreCase)
-                .Select(t => new ThemeTag(t, themes.Count(o => o.Tags.Contains(t, StringComparer.OrdinalIgnoreCase)),
+                // Counted as ThemeView's filter shows them with this tag alone on.
+                .Select(t => new ThemeTag(t, ThemeOptions.Count(o => o.Group == t || (o.Key == "Windows" && o.Tags.Contains(t))),
                     _themeTagsOn.Contains(t))),
         ];
         ThemeTags = tagCards;

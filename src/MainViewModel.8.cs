@@ -338,7 +338,7 @@ public sealed partial class MainViewModel
     }
 
     [ObservableProperty]
-    public partial string ShareEmail { get; set; }
+    public partial string ShareEmail { get; set; } = "";
 
     [ObservableProperty]
     public partial string ShareCode { get; set; }

@@ -294,8 +294,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         IsEqualizerLinked = settings.EqualizerLinked;
         _applyingPreset = false;
         ApplyEqualizer();
-        // The volume first: a volume above zero un-mutes.
-        Volume = settings.Volume;
+        // The volume first: a volume above zero un-mutes. The player is set too, since a saved 0
+        // raises no change.
+        _player.Volume = Volume = settings.Volume;
         IsMuted = settings.Muted;
         IsMiniOnTop = settings.MiniOnTop;
         IsMini = settings.MiniMode;

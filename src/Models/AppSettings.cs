@@ -14,7 +14,7 @@ public sealed class AppSettings
     public int Volume { get; set; } = 80;
     public bool Muted { get; set; }
     public string? CountryCode { get; set; }
-    public BrowseKind BrowseBy { get; set; }
+    public BrowseKind BrowseBy { get; set; } = BrowseKind.Genre;
     public StationSort Sort { get; set; }
     public List<SavedFilter> Filters { get; set; } = [];
     public NavKind? LastList { get; set; }

@@ -3,8 +3,13 @@ using FMBrowser.Services;
 namespace FMBrowser.Models;
 
 /// <summary>One heading on a browse page: a region, genre, language, format or quality, and how many stations it holds.</summary>
-/// <remarks>Compared by value, so a chip made again later is the same chip.</remarks>
-public sealed record Category(BrowseKind Kind, string Key, string Name, int Count);
+/// <remarks>Compared by kind and key, so a chip made again later, under other counts, is the same chip.</remarks>
+public sealed record Category(BrowseKind Kind, string Key, string Name, int Count)
+{
+    public bool Equals(Category? other) => other is not null && other.Kind == Kind && other.Key == Key;
+
+    public override int GetHashCode() => HashCode.Combine(Kind, Key);
+}
 
 /// <summary>A chip left on between runs: which kind and which key.</summary>
 public sealed record SavedFilter(BrowseKind Kind, string Key);

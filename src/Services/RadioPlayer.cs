@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.IO;
+using System.Net.Http;
 using LibVLCSharp.Shared;
 
 namespace FMBrowser.Services;
@@ -303,7 +305,19 @@ internal sealed class RadioPlayer : IDisposable
                 while (!cancel.IsCancellationRequested && ReferenceEquals(media, _media)
                     && _state is PlayerState.Connecting or PlayerState.Buffering or PlayerState.Playing)
                 {
-                    var (answered, title) = await IcyTitle.ReadAsync(stream, allowLocal, cancel.Token);
+                    bool answered;
+                    string? title;
+                    try
+                    {
+                        (answered, title) = await IcyTitle.ReadAsync(stream, allowLocal, cancel.Token);
+                    }
+                    catch (Exception e) when (e is HttpRequestException or IOException or TimeoutException)
+                    {
+                        // One dropped connection: asked again at the next poll.
+                        BravoTra.Diagnostics.AppLog.Warn($"No title from {stream}: {e.Message}");
+                        await Task.Delay(TitleEvery, cancel.Token);
+                        continue;
+                    }
                     if (!answered || cancel.IsCancellationRequested)
                     {
                         return;          // the stream gives no titles to ask for

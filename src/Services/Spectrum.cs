@@ -9,8 +9,8 @@ internal static class Spectrum
     /// <summary>
     /// The level of each band in dB full scale, where a full-scale sine (peaks at ±1) reads 0 dB. Each band spans
     /// from the geometric midpoint with the band below to the one with the band above; the first and last bands
-    /// reach as far out as their neighbour on the inside. At 1 kHz between 600 Hz and 3 kHz that is about 775 Hz
-    /// to 1.73 kHz. Anything at or below -120 dB, silence included, reads -120.
+    /// reach as far out as their neighbour on the inside. At 1 kHz between 500 Hz and 2 kHz that is about 707 Hz
+    /// to 1.41 kHz. Anything at or below -120 dB, silence included, reads -120.
     /// </summary>
     /// <param name="samples">Mono samples, -1..1. Only the largest power of two that fits is read.</param>
     /// <param name="sampleRate">Samples a second, e.g. 48000.</param>
@@ -101,7 +101,7 @@ internal sealed class BandMeter(int bands)
 {
     /// <summary>
     /// Samples per analysis: 8192 at 48 kHz is about 171 ms, which fits ProcessLoopback's ring and gives bins
-    /// under 6 Hz wide, fine enough for the 60 Hz band.
+    /// under 6 Hz wide, fine enough for the 31 Hz band.
     /// </summary>
     public const int FftSize = 8192;
 

@@ -2,6 +2,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using BravoTra.Diagnostics;
 using FMBrowser.Models;
@@ -99,7 +100,10 @@ internal static partial class StreamFinder
             var type = response.Content.Headers.ContentType?.MediaType?.ToLowerInvariant() ?? "";
             string? Icy(string header) =>
                 response.Headers.TryGetValues(header, out var values) && values.FirstOrDefault() is { Length: > 0 } v ? v.Trim() : null;
-            if (IsStreamType(type) || response.Headers.Any(h => h.Key.StartsWith("icy-", StringComparison.OrdinalIgnoreCase)))
+            // A playlist or stream on a plain web host comes as text/plain or application/octet-stream:
+            // its ending tells it.
+            if (IsStreamType(type) || response.Headers.Any(h => h.Key.StartsWith("icy-", StringComparison.OrdinalIgnoreCase))
+                || (type is "text/plain" or "application/octet-stream" && StreamEndings.Contains(Path.GetExtension(address.AbsolutePath).ToLowerInvariant())))
                 return new(AddressKind.Stream, null, at, Icy("icy-name"), Icy("icy-genre"), Icy("icy-url"), type);
             if (type is "text/html" or "application/xhtml+xml")
                 return new(AddressKind.WebPage, null, at, Page: await ReadPageAsync(response.Content, limit.Token).ConfigureAwait(false));
@@ -204,7 +208,7 @@ internal static partial class StreamFinder
             // for its mirrors.
             stations = await api.SearchAsync(name, limit.Token).WaitAsync(limit.Token).ConfigureAwait(false);
         }
-        catch (Exception e) when (e is HttpRequestException || (e is OperationCanceledException && !cancel.IsCancellationRequested))
+        catch (Exception e) when (e is HttpRequestException or JsonException || (e is OperationCanceledException && !cancel.IsCancellationRequested))
         {
             AppLog.Warn($"The Radio Browser directory couldn't be asked about {name}: {e.Message}");
             return [];

@@ -27,16 +27,11 @@ public sealed class CatalogTests
         var stations = Load(Us);
 
         Assert.Equal(["a1", "a2", "a3", "a4", "a5"], stations.Select(s => s.Id));
-        Assert.Equal(
-            [
-                new Category(BrowseKind.Region, "california", "California", 2),
-                new Category(BrowseKind.Region, "new york", "New York", 2),
-                new Category(BrowseKind.Region, "not specified", "Not specified", 1),
-            ],
-            StationCatalog.Categories(stations, BrowseKind.Region));
+        Assert.Equal([("california", "California", 2), ("new york", "New York", 2), ("not specified", "Not specified", 1)],
+            StationCatalog.Categories(stations, BrowseKind.Region).Select(c => (c.Key, c.Name, c.Count)));
         // Pop and polka (the dropped copy's tag) have too few stations to be offered.
         var genres = StationCatalog.Categories(stations, BrowseKind.Genre);
-        Assert.Equal([new Category(BrowseKind.Genre, "jazz", "Jazz", 4), new Category(BrowseKind.Genre, "rock", "Rock", 3)], genres);
+        Assert.Equal([("jazz", "Jazz", 4), ("rock", "Rock", 3)], genres.Select(c => (c.Key, c.Name, c.Count)));
 
         // The shelf of one kind is counted under the chips of the others, as RebuildCategories does.
         var rock = genres[1];
@@ -50,6 +45,10 @@ public sealed class CatalogTests
         Assert.Equal(["a1", "a3"], shown.Select(s => s.Id));
         Assert.Equal("Rock in New York or California, United States", StationCatalog.Title(filters, "United States"));
         Assert.Equal("All stations in United States", StationCatalog.Title([], "United States"));
+
+        // New York on the shelf, counted under Rock, is the chip that is on: ToggleFilter's Remove turns it off.
+        Assert.True(filters.Remove(StationCatalog.Categories(StationCatalog.Within(stations, [rock]), BrowseKind.Region)[1]));
+        Assert.Equal("Rock in California, United States", StationCatalog.Title(filters, "United States"));
     }
 
     [Fact]

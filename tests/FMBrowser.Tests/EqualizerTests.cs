@@ -6,7 +6,7 @@ namespace FMBrowser.Tests;
 public sealed class EqualizerTests
 {
     /// <summary>The player's ten band centres, as VLC lays them out.</summary>
-    private static readonly float[] Centres = [60, 170, 310, 600, 1000, 3000, 6000, 12000, 14000, 16000];
+    private static readonly float[] Centres = [31.25f, 62.5f, 125, 250, 500, 1000, 2000, 4000, 8000, 16000];
 
     [Fact]
     public void PresetsAreFoundByNameAndTheFirstIsFlat()
@@ -26,8 +26,8 @@ public sealed class EqualizerTests
     }
 
     [Theory]
-    [InlineData(1000, 8192, 4)]
-    [InlineData(60, 8192, 0)]
+    [InlineData(1000, 8192, 5)]
+    [InlineData(31.25, 8192, 0)]
     [InlineData(16000, 6000, 9)]   // not a power of two: the first 4096 samples are read
     public void ASineIsLoudestInItsOwnBandAtItsLevel(double hz, int length, int band)
     {

@@ -48,11 +48,12 @@ public sealed class OwnStationTests
     [InlineData("HTTP/1.0 200 OK\r\nContent-Type: text/html", null, true)]
     [InlineData("HTTP/1.0 404 Not Found\r\nContent-Type: text/html", "404 Not Found", false)]
     [InlineData("HTTP/1.0 200 OK\r\nContent-Type: image/png", "image/png", false)]
+    [InlineData("HTTP/1.0 200 OK\r\nContent-Type: text/plain", null, false)]   // a playlist on a plain web host
     public async Task ChecksWhatTheAddressSends(string head, string? said, bool isAStation)
     {
         using var server = new LoopbackServer(_ => Encoding.ASCII.GetBytes(head + "\r\n\r\n" + Page));
 
-        var (problem, station) = await MyStations.CheckAsync(server.At("/"));
+        var (problem, station) = await MyStations.CheckAsync(server.At("/listen.pls"));
 
         Assert.Equal(isAStation, station);
         if (said is null) Assert.Null(problem);

@@ -19,6 +19,7 @@ public sealed class SettingsTests : IDisposable
     {
         var settings = AppSettings.Load();
         Assert.Equal("Windows", settings.Theme);
+        Assert.Equal(BrowseKind.Genre, settings.BrowseBy);
         settings.Volume = 35;
         settings.DockSide = DockSide.Left;
         settings.Favorites.Add(new Station { Id = "a", Name = "Jazz FM", Url = "http://jazz.example/live", Dial = "" });
