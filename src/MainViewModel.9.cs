@@ -424,6 +424,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     partial void OnNowPlayingStationChanged(Station? value)
     {
+        // The dial and the compact forms show its logo, whatever list it was played from.
+        if (value is not null) _ = LogoCache.Shared.LoadAsync(value);
         MarkCurrent();
         UpdateGaugeCaption();
         // Recolor for the new station.

@@ -311,6 +311,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Problem = "";
         NowPlayingStation = settings.Recent.FirstOrDefault(IsLastStation);
         UpdateGaugeCaption();
+        // What the side panel lists, next and previous step through and the watched strip shows has
+        // no tile to fetch its logo.
+        foreach (var station in settings.Favorites.Concat(settings.Recent).Concat(settings.Watched))
+            _ = LogoCache.Shared.LoadAsync(station);
 
         _player.StateChanged += OnPlayerState;
         _player.NowPlayingChanged += SetNowPlaying;

@@ -98,6 +98,38 @@ public partial class MainWindow : Window
         _vm.TileColumns = Math.Max(1, (int)((e.NewSize.Width - SystemParameters.VerticalScrollBarWidth) / TileSlot));
     }
 
+    /// <summary>The chips' height as the user last dragged the split to; the shelf's old 96 until then.</summary>
+    private double _chipsKept = 96;
+
+    /// <summary>One row of chips: the first chip with its margin, or a usual row while there is none.</summary>
+    private double ChipRow => Chips.ItemContainerGenerator.ContainerFromIndex(0) is FrameworkElement { ActualHeight: > 0 } chip ? chip.ActualHeight : 28;
+
+    /// <summary>The heights the filter box may take, as the window is laid out now.</summary>
+    private (double Min, double Max) FilterLimits() =>
+        FilterSplit.Limits(FilterLine.ActualHeight, ChipRow, Chips.ActualHeight, Split.ActualHeight - SplitThumb.ActualHeight);
+
+    /// <summary>Dragging the split sets the filter box's height, held within its limits; the chips keep what it gives them.</summary>
+    private void OnFilterSplitDragged(object sender, DragDeltaEventArgs e)
+    {
+        _chipsKept = FilterSplit.Clamp(FilterLine.ActualHeight + ChipsBox.ActualHeight + e.VerticalChange, FilterLimits()) - FilterLine.ActualHeight;
+        FitChips();
+    }
+
+    /// <summary>The window, the shelf or its chips changed size: the chips are fitted again.</summary>
+    private void OnFilterSplitChanged(object sender, SizeChangedEventArgs e) => FitChips();
+
+    /// <summary>
+    /// The chips take the height the user kept, but no more than the room the limits leave, so a
+    /// shrinking window never squeezes the stations below FilterSplit.MinTiles; grown again, the
+    /// kept height comes back.
+    /// </summary>
+    private void FitChips()
+    {
+        // Collapsed while another list shows; it is fitted when it shows again.
+        if (!FilterBox.IsVisible) return;
+        ChipsBox.Height = FilterSplit.ChipsMost(_chipsKept, ChipRow, FilterLimits().Max - FilterLine.ActualHeight);
+    }
+
     /// <summary>A click on a tile gives it the keyboard, which selects its station.</summary>
     private void OnTileMouseDown(object sender, MouseButtonEventArgs e) => ((UIElement)sender).Focus();
 
