@@ -37,6 +37,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         StationCatalog.AddRecent(_settings.Recent, station, MaxRecent);
         // Recent[0] is read as the entry just added, and it takes the station's favourite flag.
         _settings.Recent[0].IsFavorite = station.IsFavorite;
+        _ = LogoCache.Shared.LoadAsync(_settings.Recent[0]);
         MarkWatch([_settings.Recent[0]]);
 
         // The side list shows favourites, or recent when there are none; a first play with
@@ -111,6 +112,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             var copy = station.Snapshot();
             copy.IsFavorite = true;
             _settings.Favorites.Add(copy);
+            _ = LogoCache.Shared.LoadAsync(copy);
         }
         else
         {

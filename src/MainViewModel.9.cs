@@ -111,6 +111,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             var remembered = station.Snapshot();
             remembered.IsFavorite = _favoriteIds.Contains(station.Id);
             _settings.Watched.Add(remembered);
+            _ = LogoCache.Shared.LoadAsync(remembered);
             AppLog.Info($"Watching {station.Name} ({station.Id})");
         }
         else
