@@ -279,6 +279,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Each list's copy keeps its own favorite flag; only the station's details change.
         copy.IsFavorite = list[at].IsFavorite;
         list[at] = copy;
+        _ = LogoCache.Shared.LoadAsync(copy);
     }
 
     [RelayCommand]
