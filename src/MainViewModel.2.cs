@@ -79,6 +79,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 ShowRibbon($"{_ribbonPrefix}Switching in {_countdown} s.", true, 0);
                 break;
             case AlertAction.SwitchAfterSong:
+                // Likewise, a countdown still running for another station is ended.
+                _countdown = 0;
                 _pendingSwitch = new(station.Id, title, DateTime.Now);
                 _switchTo = station;
                 text = "Switching to it when your song ends.";

@@ -377,6 +377,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // Nothing typed (or too little to ask about): show the world list, or the country listing if there is one.
             _worldResults = [];
             _worldSearch = "";
+            // A longer search still in flight is dropped when it returns, so it can't clear this itself.
+            IsSearching = false;
             SearchStatus = term.Length == 0 ? "" : "Type at least two letters to search every country.";
             RebuildCategories();
             Refresh();

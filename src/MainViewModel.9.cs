@@ -280,11 +280,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             return "just now";
         }
-        // From 10 to 59 seconds, the count is rounded down to a multiple of GalleryPages.
+        // From 10 to 59 seconds, the count is rounded down to a multiple of 15, the watch clock's
+        // step: 45 to 59 seconds read "45 s ago".
         if (span.TotalSeconds < 60)
         {
             // Stepped, so clock-phase doesn't decide whether an on-screen update paints.
-            return $"{((int)span.TotalSeconds / GalleryPages) * GalleryPages} s ago";
+            return $"{((int)span.TotalSeconds / 15) * 15} s ago";
         }
         // Minutes and hours are truncated: 7.9 minutes reads "7 min ago", and 150 minutes reads "2
         // h ago".

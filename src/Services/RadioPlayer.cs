@@ -253,8 +253,12 @@ internal sealed class RadioPlayer : IDisposable
             {
                 _player.Stop();
                 _media?.Dispose();
-                // A playlist left over from the last station isn't this one's.
-                _entries.Clear();
+                // A playlist left over from the last station isn't this one's; an entry of this
+                // station's own playlist (depth above 0) leaves the entries after it queued.
+                if (depth == 0)
+                {
+                    _entries.Clear();
+                }
                 // Set before Play, so the error and end handlers for this media read its own
                 // address, depth and locality judgment.
                 _depth = depth;

@@ -71,7 +71,7 @@ internal static partial class StationNames
             text = split.Groups["first"].Value.Trim();
 
         // A name that came to nothing, such as one of spaces only, is returned trimmed.
-        return text.Length > 0 ? text : name.Trim();
+        return text.Trim().Length > 0 ? text : name.Trim();
     }
 
     // The tail after the dash, where it says nothing but where the station is. The

@@ -229,7 +229,9 @@ internal static class StatusTitle
             // The body is decoded as UTF-8 whatever charset the response declares.
             return System.Text.Encoding.UTF8.GetString(buffer.ToArray());
         }
-        catch (OperationCanceledException) { throw; }
+        // The client's own timeout is no answer, like any other failure; only the caller's cancel
+        // is passed on.
+        catch (OperationCanceledException) when (cancel.IsCancellationRequested) { throw; }
         catch (Exception) { return null; }
     }
 }

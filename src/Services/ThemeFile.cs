@@ -481,13 +481,13 @@ public static class ThemeFile
     }
 
     /// <summary>
-    /// A tag, tidied and given a capital. One that is empty is nothing. A comma is taken out, not kept -- the box a theme's tags are
-    /// typed into is split on commas, and a comma inside one of them would split a tag in half the next time somebody edited the row.
+    /// A tag, tidied and given a capital. One that is empty is nothing. A comma or semicolon is taken out, not kept -- the box a theme's
+    /// tags are typed into is split on both, and one inside a tag would split it in half the next time somebody edited the row.
     /// </summary>
     public static string? CleanTag(string? raw)
     {
         // CleanName has already cut the tag to MaxName; this cuts it again to MaxTag.
-        var tag = CleanName(raw?.Replace(",", " "));
+        var tag = CleanName(raw?.Replace(",", " ").Replace(";", " "));
         if (tag is null) return null;
         if (tag.Length > MaxTag) tag = tag[..MaxTag].TrimEnd();
         // tag is non-empty here because CleanName returns null for an empty result. The capital

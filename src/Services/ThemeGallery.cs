@@ -116,16 +116,16 @@ public static class ThemeGallery
     public static async Task<Theme> LookAsync(long id, CancellationToken cancel = default) =>
         ThemeFile.ReadFile(await GetBytes($"{Service}?file={id}", 8 << 20, cancel, countsInstall: false));
 
-    public static Task ReportAsync(long id, string reason, string? words, CancellationToken cancel = default) =>
-        PostJson($"{Service}?report={id}", new { reason, words }, null, cancel);
+    public static async Task ReportAsync(long id, string reason, string? words, CancellationToken cancel = default) =>
+        (await PostJson($"{Service}?report={id}", new { reason, words }, null, cancel)).Dispose();
 
-    public static Task SendCodeAsync(string email, CancellationToken cancel = default) =>
-        PostJson(Service + "?code", new { email }, null, cancel);
+    public static async Task SendCodeAsync(string email, CancellationToken cancel = default) =>
+        (await PostJson(Service + "?code", new { email }, null, cancel)).Dispose();
 
     // The returned sharer is saved before anything else is told about it.
     public static async Task<Sharer> VerifyAsync(string email, string code, string by, CancellationToken cancel = default)
     {
-        var reply = await PostJson(Service + "?verify", new { email, code, by }, null, cancel);
+        using var reply = await PostJson(Service + "?verify", new { email, code, by }, null, cancel);
         var token = reply.RootElement.TryGetProperty("token", out var tok) ? tok.GetString() : null;
         // A missing or wrong-length token throws before anything is saved.
         if (token is null || token.Length != 64)
@@ -169,8 +169,8 @@ public static class ThemeGallery
         catch (GalleryException) { /* already gone this side */ }
     }
 
-    public static Task WithdrawAsync(Sharer sharer, long id, CancellationToken cancel) =>
-        Send(HttpMethod.Post, $"{Service}?withdraw={id}", null, sharer, cancel);
+    public static async Task WithdrawAsync(Sharer sharer, long id, CancellationToken cancel) =>
+        (await Send(HttpMethod.Post, $"{Service}?withdraw={id}", null, sharer, cancel)).Dispose();
 
     // ── reading ───────────────────────────────────────────────────────────
 
@@ -302,7 +302,7 @@ public static class ThemeGallery
     // before a byte is taken, and a chunked reply that names no length is
     // counted as it arrives.
 
-    static async Task<(int Status, byte[] Bytes)> Request(HttpMethod method, string url, HttpContent? content, Sharer? sharer, int max, CancellationToken cancel, bool countsInstall = true)
+    internal static async Task<(int Status, byte[] Bytes)> Request(HttpMethod method, string url, HttpContent? content, Sharer? sharer, int max, CancellationToken cancel, bool countsInstall = true)
     {
         using var request = new HttpRequestMessage(method, url) { Content = content };
         request.Headers.UserAgent.ParseAdd("FMBrowser/" + UpdateCheck.Running);
@@ -315,11 +315,14 @@ public static class ThemeGallery
             using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancel);
             if (response.Content.Headers.ContentLength is { } declared && declared > max)
                 throw new GalleryException("The gallery sent more than FM Browser takes.");
-            await using var stream = await response.Content.ReadAsStreamAsync(cancel);
+            // The client's timeout ends with the headers, so reading the body gets one of its own.
+            using var reading = CancellationTokenSource.CreateLinkedTokenSource(cancel);
+            reading.CancelAfter(Http.Timeout);
+            await using var stream = await response.Content.ReadAsStreamAsync(reading.Token);
             using var buffer = new MemoryStream();
             var chunk = new byte[81920];
             int n;
-            while ((n = await stream.ReadAsync(chunk, cancel)) > 0)
+            while ((n = await stream.ReadAsync(chunk, reading.Token)) > 0)
             {
                 buffer.Write(chunk, 0, n);
                 // The check runs after each write, so up to one 81920-byte chunk past max can be
@@ -329,7 +332,9 @@ public static class ThemeGallery
             }
             return ((int)response.StatusCode, buffer.ToArray());
         }
-        catch (HttpRequestException ex)
+        // A connection dropped while the body is read ends in an IOException rather than an
+        // HttpRequestException.
+        catch (Exception ex) when (ex is HttpRequestException or IOException)
         {
             AppLog.Warn("Theme gallery: " + ex.Message);
             throw new GalleryException("The gallery can't be reached. Check the connection and try again.");

@@ -158,8 +158,9 @@ public static class TitleIcon
         }
         void Theme() => icon.Dispatcher.BeginInvoke(Reload, DispatcherPriority.Background);
 
-        // A window loaded after a theme change picks up the new frames.
-        void Loaded(object a, RoutedEventArgs b) => Reload();
+        // The icon listens only while loaded, so a closed window isn't kept alive by the theme's
+        // event; a window loaded after a theme change picks up the new frames.
+        void Loaded(object a, RoutedEventArgs b) { ThemeManager.Changed += Theme; Reload(); }
         void VisibilityChanged(object a, DependencyPropertyChangedEventArgs b) => Drive();
 
         // Only animates while visible and while Windows has animations on.
@@ -187,11 +188,10 @@ public static class TitleIcon
 
         timer.Tick += (_, _) => Show(clip);
 
-        ThemeManager.Changed += Theme;
         icon.Loaded += Loaded;
         icon.IsVisibleChanged += VisibilityChanged;
         // Drive starts the timer again when the icon is shown once more.
-        icon.Unloaded += (_, _) => timer.Stop();
+        icon.Unloaded += (_, _) => { timer.Stop(); ThemeManager.Changed -= Theme; };
         Drive();
     }
 }

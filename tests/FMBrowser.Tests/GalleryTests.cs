@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net.Http;
 using FMBrowser.Services;
 
 namespace FMBrowser.Tests;
@@ -55,6 +56,15 @@ public sealed class GalleryTests : IDisposable
             ThemeGallery.ErrorOf("""{ "ok": false, "error": "That email address can't share themes.\n" }""", 403));
         Assert.Equal("Too many tries. Try again later.", ThemeGallery.ErrorOf("", 429));
         Assert.Equal("The gallery couldn't do that right now (502).", ThemeGallery.ErrorOf("<html>Bad gateway</html>", 502));
+    }
+
+    [Fact]
+    public async Task AnAnswerCutOffMidwayCantBeReached()
+    {
+        using var server = new LoopbackServer(_ => LoopbackServer.Response("200 OK", "Content-Length: 100", "{ \"ok\""u8.ToArray()));
+        var cut = await Assert.ThrowsAsync<GalleryException>(() =>
+            ThemeGallery.Request(HttpMethod.Get, server.At("/").AbsoluteUri, null, null, 1 << 20, CancellationToken.None));
+        Assert.Equal("The gallery can't be reached. Check the connection and try again.", cut.Message);
     }
 
     [Fact]

@@ -51,6 +51,24 @@ public sealed class PlayerTests
         Assert.Contains((byte)0x16, server.Firsts);
     }
 
+    [Fact]
+    public async Task APlaylistPlaysItsNextEntryWhenTheFirstEnds()
+    {
+        using var server = new LoopbackServer();
+        server.Paths["/one.wav"] = WavAnswer(seconds: 1);
+        server.Paths["/two.wav"] = Wav;
+        server.Paths["/list.m3u"] = LoopbackServer.Response("200 OK", "Content-Type: audio/x-mpegurl",
+            Encoding.ASCII.GetBytes($"{server.At("/one.wav")}\n{server.At("/two.wav")}\n"));
+        using var player = new RadioPlayer();
+        var ended = Reaches(player, PlayerState.Ended, PlayerState.Failed);
+        await player.PlayAsync(server.At("/list.m3u").AbsoluteUri, allowLocal: true);
+        for (var wait = 0; wait < 100 && !ended.IsCompleted && !server.Requests.Contains("/two.wav"); wait++)
+        {
+            await Task.Delay(100);
+        }
+        Assert.Contains("/two.wav", server.Requests);
+    }
+
     /// <summary>The first of <paramref name="states"/> the player reports.</summary>
     private static Task<PlayerState> Reaches(RadioPlayer player, params PlayerState[] states)
     {
