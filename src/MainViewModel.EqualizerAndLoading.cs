@@ -123,7 +123,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _meterClock.Restart();
 
         _loopback.Read(_meterBlock);
-        var levels = Spectrum.BandLevels(_meterBlock, 48000, _player.BandFrequencies);
+        var levels = Spectrum.BandLevels(_meterBlock, ProcessLoopback.SampleRate, _player.BandFrequencies);
         // The captured sound already carries the player's volume. Taking the volume gain back out
         // makes the bars follow the stream, not the slider: with a gain of -12 dB, a band captured
         // at -30 reads -18. Bands at -120 or below are left alone, so silence stays at the bottom.
@@ -156,7 +156,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public string PreampText => $"{Preamp:+0.0;-0.0;0.0}";
 
     /// <summary>The range of the preamp slider, in decibels.</summary>
-    public double PreampMax => 8;
+    public double PreampMax => RadioPlayer.MaxShownPreamp;
     /// <summary>The chosen preset name, "Custom" when the bands are hand-set.</summary>
     [ObservableProperty] private string selectedPreset;
 
@@ -372,7 +372,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         var term = SearchText.Trim();
         // Fewer than two letters never reaches the server.
-        if (term.Length < 2)
+        if (term.Length < MinWorldSearch)
         {
             // Nothing typed (or too little to ask about): show the world list, or the country listing if there is one.
             _worldResults = [];
@@ -503,7 +503,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 source = WatchedInOrder();
                 sort = null;
                 ListTitle = "Watching";
-                EmptyText = $"Click the eye on a station to see what's on it here, even while you listen to another (up to {50}).";
+                EmptyText = $"Click the eye on a station to see what's on it here, even while you listen to another (up to {StationWatch.MaxStations}).";
                 break;
             default:
                 // The browse shelf and the searches below it, against what the current listing holds.

@@ -36,7 +36,7 @@ public sealed partial class MainViewModel
         }
         // At most three picture requests run at once. The semaphore is disposed only after
         // WhenAll, once every Release has run.
-        using var turns = new SemaphoreSlim(3);
+        using var turns = new SemaphoreSlim(LookAtOnce);
         await Task.WhenAll(wanted.Select(async card =>
         {
             await turns.WaitAsync();
@@ -505,7 +505,7 @@ public sealed partial class MainViewModel
     {
         // Only the first 50 watched stations are checked and marked. The rest stay in the
         // settings, and all of them still get their favourite flag.
-        foreach (var station in _settings.Watched.Take(50))
+        foreach (var station in _settings.Watched.Take(StationWatch.MaxStations))
         {
             _watchedIds.Add(station.Id);
         }

@@ -70,11 +70,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         try
         {
-            var size = new FileInfo(path);
-            // 8 * 1024 * 1024 = 8,388,608 bytes, checked before the whole file is read into
-            // memory. Throwing ThemeFileException puts this text in ThemeMessage through the catch
-            // below.
-            if (size.Length > 8 * 1024 * 1024) throw new ThemeFileException("That file is too big to be a theme.");
+            // ThemeFile.MaxPackageBytes, 8,388,608 bytes, is checked before the whole file is read
+            // into memory. Throwing ThemeFileException puts this text in ThemeMessage through the
+            // catch below.
+            if (new FileInfo(path).Length > ThemeFile.MaxPackageBytes) throw new ThemeFileException("That file is too big to be a theme.");
             Theme read = ThemeFile.ReadFile(File.ReadAllBytes(path));
             Theme kept = read with
             {

@@ -54,7 +54,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Whether this click adds or removes is decided before the check's await, so the state is
         // tested again once the check returns.
         var on = !_watchedIds.Contains(station.Id);
-        if (on && _watchedIds.Count >= 50)
+        if (on && _watchedIds.Count >= StationWatch.MaxStations)
         {
             SearchStatus = "You're watching 50 stations, the most there can be. " +
                            "Take the eye off one to watch another.";
@@ -95,7 +95,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             }
             // Checking is the slow part: a double-click could have added it while the
             // station answered.
-            if (_watchedIds.Count >= 50 || _watchedIds.Contains(station.Id))
+            if (_watchedIds.Count >= StationWatch.MaxStations || _watchedIds.Contains(station.Id))
             {
                 // This clears the "Checking whether…" line this call put up.
                 SearchStatus = "";
@@ -507,7 +507,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Coach.Did(CoachStep.Equalizer);
         _applyingPreset = true;
         // Keep the preset's preamp within the fader's travel.
-        Preamp = Math.Clamp(preset.Preamp, -20f, 8f);
+        Preamp = Math.Clamp(preset.Preamp, -20f, RadioPlayer.MaxShownPreamp);
         // This copies as many values as both sides have. Any bands beyond the preset's keep their
         // values.
         for (var i = 0; i < Bands.Count && i < preset.Bands.Length; i++)

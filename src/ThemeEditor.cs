@@ -191,7 +191,7 @@ public sealed partial class ThemeEditor : ObservableObject
             var file = new System.IO.FileInfo(path);
             // The limit is 2,097,152 bytes and is checked before the file is read. A missing file
             // throws FileNotFoundException, which the IOException filter catches.
-            if (file.Length > 2 * 1024 * 1024)
+            if (file.Length > ThemeImage.MaxBytes)
             {
                 Say(slot, "That picture is too big: pictures can be up to 2 MB.");
                 return;
@@ -345,16 +345,16 @@ public sealed partial class ThemeEditor : ObservableObject
             {
                 string? clean = ThemeFile.CleanTag(raw);
                 if (clean is null || kept.Contains(clean, StringComparer.OrdinalIgnoreCase)) continue;
-                if (kept.Count >= 8) { left.Add(clean); continue; }
+                if (kept.Count >= ThemeFile.MaxTags) { left.Add(clean); continue; }
                 // The length is measured on the raw text, cleaned as a name, so the note fires
                 // when that is over 24 even though the kept tag is the cleaned one.
-                if (ThemeFile.CleanName(raw.Replace(",", " "))!.Length > 24)
-                    notes.Add($"“{clean}” is cut to {24} letters.");
+                if (ThemeFile.CleanName(raw.Replace(",", " "))!.Length > ThemeFile.MaxTag)
+                    notes.Add($"“{clean}” is cut to {ThemeFile.MaxTag} letters.");
                 kept.Add(clean);
             }
             // The left-out note goes ahead of the cut-short notes.
             if (left.Count > 0)
-                notes.Insert(0, $"Only the first {8} tags are kept: {string.Join(", ", left.Select(t => "“" + t + "”"))} left out.");
+                notes.Insert(0, $"Only the first {ThemeFile.MaxTags} tags are kept: {string.Join(", ", left.Select(t => "“" + t + "”"))} left out.");
             return string.Join(" ", notes);
         }
     }

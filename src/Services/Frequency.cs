@@ -46,7 +46,7 @@ internal static partial class Frequency
 
         // With no band or unit, 530 and up means AM and anything lower means FM. So "1010" is AM,
         // "91.3" is FM, and "200" fails the FM range and gives null.
-        var am = unit.Contains("am") || unit.Contains("khz") || (!unit.Contains("fm") && !unit.Contains("mhz") && value >= 530);
+        var am = unit.Contains("am") || unit.Contains("khz") || (!unit.Contains("fm") && !unit.Contains("mhz") && value >= Tuning.AmMin);
         if (am)
             return value is >= Tuning.AmMin and <= Tuning.AmMax && value == Math.Floor(value) ? new Tuning(Band.Am, value) : null;
         return value is >= Tuning.FmMin and <= Tuning.FmMax ? new Tuning(Band.Fm, value) : null;

@@ -72,7 +72,7 @@ public sealed record LogoSheet
 
 	/// every frame and how long each stays, joined into one picture as a PNG with its sheet
 	public static (byte[] Png, LogoSheet Sheet) Build(
-		IReadOnlyList<BitmapSource> frames, IReadOnlyList<int> times, int side = 128)
+		IReadOnlyList<BitmapSource> frames, IReadOnlyList<int> times, int side = Side)
 	{
 		if (frames.Count < 2 || frames.Count != times.Count)
 			throw new ArgumentException("An animation needs two frames or more, each with its time.");
@@ -233,6 +233,6 @@ public sealed record LogoClip
 	/// for the frames named before it to play
 	internal static int[] ParseTimes(string text) =>
 		text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-			.Select(s => int.TryParse(s, out int ms) ? Math.Max(20, ms) : -1)
+			.Select(s => int.TryParse(s, out int ms) ? Math.Max(LogoSheet.MinTime, ms) : -1)
 			.TakeWhile(ms => ms > 0).ToArray();
 }

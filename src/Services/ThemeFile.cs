@@ -262,7 +262,7 @@ public static class ThemeFile
                 // A name in the JSON that no entry has refuses the whole theme rather than
                 // dropping that picture.
                 var entry = zip.Entries.FirstOrDefault(e => e.FullName == name) ?? throw new ThemeFileException($"That theme package is missing “{name}”.");
-                var bytes = ReadEntry(entry, 2 * 1024 * 1024);
+                var bytes = ReadEntry(entry, ThemeImage.MaxBytes);
                 if (ThemeImage.Check(bytes) is { } problem) throw new ThemeFileException($"“{name}”: {problem}");
                 return bytes;
             }
@@ -393,7 +393,7 @@ public static class ThemeFile
             return null;
         if (f.ValueKind != JsonValueKind.Number || !f.TryGetInt32(out var frames)
             || c.ValueKind != JsonValueKind.Number || !c.TryGetInt32(out var columns)
-            || t.ValueKind != JsonValueKind.Array || t.GetArrayLength() > 64)
+            || t.ValueKind != JsonValueKind.Array || t.GetArrayLength() > LogoSheet.MaxFrames)
             throw new ThemeFileException("That theme's animated logo isn't described right.");
         var times = new List<int>();
         // The array length was capped at 64 above, before it is walked.

@@ -105,16 +105,16 @@ public static class ThemeGallery
     }
 
     /// <summary>
-    /// 8 &lt;&lt; 20 is 8 MiB, enough for a theme file carrying its pictures.
+    /// ThemeFile.MaxPackageBytes is 8 MiB, enough for a theme file carrying its pictures.
     /// </summary>
     public static async Task<Theme> DownloadAsync(long id, CancellationToken cancel = default) =>
-        ThemeFile.ReadFile(await GetBytes($"{Service}?file={id}", 8 << 20, cancel));
+        ThemeFile.ReadFile(await GetBytes($"{Service}?file={id}", ThemeFile.MaxPackageBytes, cancel));
 
     /// <summary>
     /// The same theme file as DownloadAsync, fetched only to draw its card: it is not counted as an install.
     /// </summary>
     public static async Task<Theme> LookAsync(long id, CancellationToken cancel = default) =>
-        ThemeFile.ReadFile(await GetBytes($"{Service}?file={id}", 8 << 20, cancel, countsInstall: false));
+        ThemeFile.ReadFile(await GetBytes($"{Service}?file={id}", ThemeFile.MaxPackageBytes, cancel, countsInstall: false));
 
     public static async Task ReportAsync(long id, string reason, string? words, CancellationToken cancel = default) =>
         (await PostJson($"{Service}?report={id}", new { reason, words }, null, cancel)).Dispose();
