@@ -200,7 +200,7 @@ public static class ThemeGallery
             var tags = e.TryGetProperty("tags", out var tagsE) && tagsE.ValueKind == JsonValueKind.Array
                 ? ThemeFile.ParseTags(string.Join(",", tagsE.EnumerateArray()
                       .Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString())))
-                : (IReadOnlyList<string>)Array.Empty<string>();
+                : Array.Empty<string>();
             // A missing or unknown status is shown as approved.
             var status = Str(e, "status") is "pending" or "approved" or "rejected" or "removed" ? Str(e, "status")! : "approved";
             themes.Add(new SharedTheme(id, name, Clean(Str(e, "line"), 120), tags,

@@ -666,11 +666,10 @@ public static class ThemeManager
         if (t.Images is { Background: { } artwork })
         if (ThemeImage.Decode(artwork) is System.Windows.Media.Imaging.BitmapSource image)
         {
-            const double area = width;
             // Size is a fraction of the 1900 width, and Max guards against a zero-width image.
             // Example: Size 0.5 and a 1000 px wide image give scale 0.95, so the image is drawn
             // 950 wide.
-            var scale = area * t.Images.Size / System.Math.Max(1, image.PixelWidth);
+            var scale = width * t.Images.Size / System.Math.Max(1, image.PixelWidth);
             var size = new System.Windows.Size(
                 image.PixelWidth * scale, image.PixelHeight * scale);
             // X and Y place the image's centre as fractions of the canvas. Example: X 0.5 centres

@@ -71,10 +71,10 @@ public partial class MiniPlayer : Window {
         // The saved spot counts only if the window's centre would land on this monitor. Otherwise
         // the window goes to the corner.
         if (_vm.Settings is { MiniLeft: { } left, MiniTop: { } top } &&
-            Monitors.At(new PxPoint((int)left + size.Width / 2, (int)top + size.Height / 2)) == monitor) {
+            Monitors.At(new PxPoint(left + size.Width / 2, top + size.Height / 2)) == monitor) {
             Monitors.MoveTo(this,
-                (int)Math.Clamp(left, area.Left, Math.Max(area.Left, area.Right - size.Width)),
-                (int)Math.Clamp(top, area.Top, Math.Max(area.Top, area.Bottom - size.Height)));
+                Math.Clamp(left, area.Left, Math.Max(area.Left, area.Right - size.Width)),
+                Math.Clamp(top, area.Top, Math.Max(area.Top, area.Bottom - size.Height)));
         } else {
             // EdgeGap is scaled to pixels for the monitor. At scale 1.5, 16 becomes 24 px.
             int gap = (int)Math.Round(EdgeGap * Monitors.ScaleOf(monitor));
