@@ -540,11 +540,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var title = filters.Count > 0 ? StationCatalog.Title(filters, "") : "";
         // With a search "jazz" and no filters the title reads “jazz” worldwide. A region filter
         // drops " worldwide", since the region already says where.
-        var lit = filters.Any(f => f.Kind == BrowseKind.Region) ? "" : " worldwide";
+        var worldwide = filters.Any(f => f.Kind == BrowseKind.Region) ? "" : " worldwide";
         if (_worldSearch.Length > 0)
-            return filters.Count > 0 ? "“" + _worldSearch + "” · " + title : "“" + _worldSearch + "”" + lit;
+            return filters.Count > 0 ? "“" + _worldSearch + "” · " + title : "“" + _worldSearch + "”" + worldwide;
         // With filters but no search, the filters' title is followed by " worldwide" unless a
         // region is among them.
-        return filters.Count > 0 ? title + lit : "Most popular worldwide";
+        return filters.Count > 0 ? title + worldwide : "Most popular worldwide";
     }
 }

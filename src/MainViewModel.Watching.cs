@@ -19,7 +19,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     // MARK: Watched now (the stations being watched, as a plain list)
 
     /// <summary>The watched stations in the order the watching list is sorted by —
-    /// the order the truck strip and the Watching list share.</summary>
+    /// the order the watched strip and the Watching list share.</summary>
     public IReadOnlyList<Station> WatchedNow => [.. WatchedInOrder()];
 
     /// <summary>Whether the Watching list is the list on screen.</summary>
@@ -302,7 +302,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         WatchOrder.Sort(_settings.Watched, _settings.WatchSort,
             id => _watchInfo.TryGetValue(id, out var info) ? info.Changed : DateTime.MinValue);
 
-    /// <summary>How the watching list and the truck strip are sorted. Changing it
+    /// <summary>How the watching list and the watched strip are sorted. Changing it
     /// re-sorts whatever is on screen — the list if the user is looking at it, the
     /// strip always.</summary>
     public IReadOnlyList<Option<WatchSort>> WatchSorts { get; } =

@@ -247,8 +247,8 @@ public sealed class StationWatch : IDisposable
         }
         else if (cachedSource is not null)
         {
-            var (at, title) = await StatusTitle.ReadAsync(cachedSource, allowLocal, cancel).ConfigureAwait(false);
-            if (at)
+            var (answered, title) = await StatusTitle.ReadAsync(cachedSource, allowLocal, cancel).ConfigureAwait(false);
+            if (answered)
             {
                 lock (_gate) _statusMisses[id] = 0;
                 return title is null

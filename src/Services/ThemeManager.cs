@@ -471,8 +471,8 @@ public static class ThemeManager
             if (brush.GradientStops.Count >= 2)
             {
                 brush.GradientStops[0].Color = Color.FromArgb(glass.Top, 255, 255, 255);
-                var last = brush.GradientStops;
-                last[last.Count - 1].Color = Color.FromArgb(glass.Bottom, 255, 255, 255);
+                var stops = brush.GradientStops;
+                stops[stops.Count - 1].Color = Color.FromArgb(glass.Bottom, 255, 255, 255);
             }
             brush.Freeze();
             return brush;

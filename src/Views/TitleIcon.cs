@@ -64,11 +64,11 @@ public static class TitleIcon
         for (var i = 0; i < p.Length; i += 4)
         {
             var b = p[i];
-            var gret = p[i + 1];
+            var g = p[i + 1];
             var r = p[i + 2];
             // These are the 0.299/0.587/0.114 brightness weights in thousandths, so white gives
             // 255 and black gives 0.
-            var luma = (b * 114 + gret * 587 + r * 299) / 1000;
+            var luma = (b * 114 + g * 587 + r * 299) / 1000;
             // For an opaque pixel with luma 128 and ink alpha 255: 255*128/255 = 128, then
             // 128*255/255 = 128. The result never exceeds 255.
             var alpha = p[i + 3] * luma / 255 * ink.A / 255;
