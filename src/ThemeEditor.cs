@@ -44,9 +44,9 @@ public sealed partial class ThemeEditor : ObservableObject
         [
             new("The light", "What lights up: the dial's arc, the play button, the equalizer, chosen chips. It runs from the first to the last.",
             [
-                S("accent1", "First", "Where the light starts", from.A),
-                S("accent2", "Middle", "Its middle", from.B),
-                S("accent3", "Last", "Where it ends", from.C),
+                S("accent1", "First", "Where the light starts", from.Accent1),
+                S("accent2", "Middle", "Its middle", from.Accent2),
+                S("accent3", "Last", "Where it ends", from.Accent3),
             ]),
             new("The night", "The background: glowing out from behind the dial (or top to bottom for a sky), and the cards on it.",
             [

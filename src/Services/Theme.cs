@@ -9,7 +9,7 @@ namespace FMBrowser.Services;
 /// </summary>
 public sealed record Theme(
     string Name,
-    Color A, Color B, Color C,
+    Color Accent1, Color Accent2, Color Accent3,
     Color Top, Color Mid, Color Bottom, Color Card,
     Color Ink, Color InkSoft, Color InkFaint, Color InkAccent,
     Color Stroke,

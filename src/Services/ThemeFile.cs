@@ -76,7 +76,7 @@ public static class ThemeFile
     /// <summary>The colours a theme file writes, in the order it writes them.</summary>
     public static readonly IReadOnlyList<(string Name, Func<Theme, Color> Get)> Colors =
     [
-        ("accent1", t => t.A), ("accent2", t => t.B), ("accent3", t => t.C),
+        ("accent1", t => t.Accent1), ("accent2", t => t.Accent2), ("accent3", t => t.Accent3),
         ("nightTop", t => t.Top), ("nightMiddle", t => t.Mid), ("nightBottom", t => t.Bottom),
         ("cards", t => t.Card),
         ("ink", t => t.Ink), ("inkSoft", t => t.InkSoft), ("inkFaint", t => t.InkFaint),

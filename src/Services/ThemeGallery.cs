@@ -27,7 +27,7 @@ public static class ThemeGallery
         var sb = new StringBuilder();
         // Only R, G and B go in, so colours differing just in alpha share a look. The order is
         // part of the fingerprint, and reordering it changes every stored look.
-        foreach (var c in new[] { t.A, t.B, t.C, t.Top, t.Mid, t.Bottom, t.Card, t.Ink, t.InkSoft, t.InkFaint,
+        foreach (var c in new[] { t.Accent1, t.Accent2, t.Accent3, t.Top, t.Mid, t.Bottom, t.Card, t.Ink, t.InkSoft, t.InkFaint,
                                   t.InkAccent, t.Stroke })
             sb.Append($"{c.R:x2}{c.G:x2}{c.B:x2};");
         sb.Append(t.CamoShade is { } ? $"{t.CamoShade.Value.R:x2}{t.CamoShade.Value.G:x2}{t.CamoShade.Value.B:x2}" : "-");

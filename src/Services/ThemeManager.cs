@@ -106,7 +106,7 @@ public static class ThemeManager
     {
         Name = "Neon Orbit",
         Top = C(0x1B115E), Mid = C(0x0B0A36), Bottom = C(0x070618),
-        A = C(0x2DE2FF), B = C(0xB196FF), C = C(0xFF3DF0),
+        Accent1 = C(0x2DE2FF), Accent2 = C(0xB196FF), Accent3 = C(0xFF3DF0),
         Card = C(0x121433),
         Stroke = C(0xA1A0EB), Ink = C(0xF2F4FF),
         InkSoft = C(0xCED1FF), InkFaint = C(0x9EA4E7),
@@ -121,7 +121,7 @@ public static class ThemeManager
         Picture = false,
         Images = Rings("Daylight"),
         Top = C(0xFFFFFF), Mid = C(0xEDF1FF), Bottom = C(0xC8D3FF),
-        A = C(0x2687D6), B = C(0x6B58C8), C = C(0xFF3DF0),
+        Accent1 = C(0x2687D6), Accent2 = C(0x6B58C8), Accent3 = C(0xFF3DF0),
         // Orbit's near-white rather than its dark card fill: a light theme draws its cards and dial
         // face from Card, under this dark ink.
         Card = C(0xEBF5FF),
@@ -603,8 +603,8 @@ public static class ThemeManager
             RadiusY = 0.45,
             GradientStops =
             {
-                new GradientStop(System.Windows.Media.Color.FromArgb(72, t.A.R, t.A.G, t.A.B), 0),
-                new GradientStop(System.Windows.Media.Color.FromArgb(0, t.A.R, t.A.G, t.A.B), 1)
+                new GradientStop(System.Windows.Media.Color.FromArgb(72, t.Accent1.R, t.Accent1.G, t.Accent1.B), 0),
+                new GradientStop(System.Windows.Media.Color.FromArgb(0, t.Accent1.R, t.Accent1.G, t.Accent1.B), 1)
             }
         }, null, new RectangleGeometry(new System.Windows.Rect(0, 0, w, h))));
         // Clear out to the middle, then darkening to 128/255 black at the rim.
@@ -1044,16 +1044,16 @@ public static class ThemeManager
         // Matched on the bare RGB; the source alpha is kept.
         var key = ((uint)color.R << 16) | ((uint)color.G << 8) | color.B;
         // The switch is keyed on Orbit's exact RGB values, so a resource colour that drifts by one
-        // digit stops following the theme. Example: 0x8022E6FF (alpha 0x80) under a theme whose A
-        // is 0x2DE2FF comes back as 0x802DE2FF.
+        // digit stops following the theme. Example: 0x8022E6FF (alpha 0x80) under a theme whose
+        // Accent1 is 0x2DE2FF comes back as 0x802DE2FF.
         var mapped = key switch
         {
-            0x22E6FF => t.A,          // cyan
-            0x8A6BFF => t.B,          // violet
-            0xFF3DF0 => t.C,          // magenta
+            0x22E6FF => t.Accent1,    // cyan
+            0x8A6BFF => t.Accent2,    // violet
+            0xFF3DF0 => t.Accent3,    // magenta
             0x8FF4FF => t.InkAccent,  // accent cyan
             0xB8FBFF => t.Light ? t.InkAccent : Mix(t.InkAccent, Colors.White, 0.4), // light accent cyan
-            0xD7B8FF => Mix(t.B, Colors.White, t.Light ? 0.7 : 0.55), // pale violet
+            0xD7B8FF => Mix(t.Accent2, Colors.White, t.Light ? 0.7 : 0.55), // pale violet
             0xA0DCFF => t.Stroke,     // rule
             0xDCEBFF or 0xEAF4FF or 0xEBF5FF => t.Ink, // near-white
             0xC9D6F2 => t.InkSoft,    // secondary text
@@ -1062,10 +1062,10 @@ public static class ThemeManager
             0x0B0D26 => t.Mid,
             0x070A1A => t.Bottom,
             0x121433 or 0x141838 => t.Card, // card fill
-            0x3B3A8F => t.Light ? Mix(t.Card, t.B, 0.08) : Mix(t.Top, t.B, 0.35),
+            0x3B3A8F => t.Light ? Mix(t.Card, t.Accent2, 0.08) : Mix(t.Top, t.Accent2, 0.35),
             0x14123F => t.Light ? Mix(t.Card, t.Bottom, 0.5) : Mix(t.Mid, t.Top, 0.5),
             0x07061C => t.Light ? t.Top : t.Bottom,
-            0xFF9CF6 => t.Light ? t.C : Mix(t.C, Colors.White, 0.45), // light magenta
+            0xFF9CF6 => t.Light ? t.Accent3 : Mix(t.Accent3, Colors.White, 0.45), // light magenta
             0xFFD7A8 => t.Light ? System.Windows.Media.Color.FromRgb(0x8A, 0x4B, 0x00) : color, // amber
             0xFF8FA3 => t.Light ? System.Windows.Media.Color.FromRgb(0xB3, 0x24, 0x3F) : color, // red
             0xFFFFFF when t.Light && color.A < 255 => System.Windows.Media.Color.FromRgb(0x1A, 0x1F, 0x3D), // white glow → dark ink
