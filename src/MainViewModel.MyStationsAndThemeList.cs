@@ -47,12 +47,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         EditorChecking = true;
         try
         {
-            (string? problem, bool isAStation) =
+            (string? problem, bool isStationPage) =
                 await MyStations.CheckAsync(url).ConfigureAwait(true);
             // A page address is scanned instead of being played or saved. False comes back even
             // when the scan finds a stream, so the user sees what was filled in and presses Test
             // or Save again.
-            if (isAStation)
+            if (isStationPage)
             {
                 await ScanAsync();
                 return false;

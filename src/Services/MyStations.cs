@@ -52,7 +52,7 @@ internal static class MyStations
     /// read (it may still play), is no problem; a web page is a station's page, to be scanned
     /// instead; anything else is the problem, said for the form.
     /// </summary>
-    public static async Task<(string? Problem, bool IsAStation)> CheckAsync(Uri url)
+    public static async Task<(string? Problem, bool IsStationPage)> CheckAsync(Uri url)
     {
         var answer = await StreamFinder.AskAsync(url, CancellationToken.None).ConfigureAwait(false);
         return answer.Kind switch

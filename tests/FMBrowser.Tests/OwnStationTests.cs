@@ -49,13 +49,13 @@ public sealed class OwnStationTests
     [InlineData("HTTP/1.0 404 Not Found\r\nContent-Type: text/html", "404 Not Found", false)]
     [InlineData("HTTP/1.0 200 OK\r\nContent-Type: image/png", "image/png", false)]
     [InlineData("HTTP/1.0 200 OK\r\nContent-Type: text/plain", null, false)]   // a playlist on a plain web host
-    public async Task ChecksWhatTheAddressSends(string head, string? said, bool isAStation)
+    public async Task ChecksWhatTheAddressSends(string head, string? said, bool isStationPage)
     {
         using var server = new LoopbackServer(_ => Encoding.ASCII.GetBytes(head + "\r\n\r\n" + Page));
 
-        var (problem, station) = await MyStations.CheckAsync(server.At("/listen.pls"));
+        var (problem, stationPage) = await MyStations.CheckAsync(server.At("/listen.pls"));
 
-        Assert.Equal(isAStation, station);
+        Assert.Equal(isStationPage, stationPage);
         if (said is null) Assert.Null(problem);
         else Assert.Contains(said, problem);
     }
@@ -67,9 +67,9 @@ public sealed class OwnStationTests
         using (var server = new LoopbackServer(_ => []))
             gone = server.At("/live");
 
-        var (problem, station) = await MyStations.CheckAsync(gone);
+        var (problem, stationPage) = await MyStations.CheckAsync(gone);
 
-        Assert.False(station);
+        Assert.False(stationPage);
         Assert.Contains("Nothing answered", problem);
     }
 
