@@ -480,16 +480,16 @@ public static class ThemeManager
 
         // The panel's backdrop: camo, the flag, the theme's picture, or
         // a sky band.
-        if (name == "Themed7" && t.Camo)
+        if (name == "PanelBackdropBrush" && t.Camo)
             return CamoBrush(t);
         // The order sets precedence: camo beats the flag, the flag beats a picture, and a picture
         // counts only when there is background art. A theme with none of these falls through, and
-        // its Themed7 is recoloured like any other brush.
-        if (name == "Themed7" && t.Flag)
+        // its PanelBackdropBrush is recoloured like any other brush.
+        if (name == "PanelBackdropBrush" && t.Flag)
             return FlagBrush(t);
-        if (name == "Themed7" && t.Picture && t.Images?.Background != null)
+        if (name == "PanelBackdropBrush" && t.Picture && t.Images?.Background != null)
             return PictureBrush(t);
-        if (name == "Themed7" && t.Sky)
+        if (name == "PanelBackdropBrush" && t.Sky)
         {
             var band = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0, 1) };
             band.GradientStops.Add(new GradientStop(t.Top, 0));
