@@ -35,7 +35,7 @@ public enum WatchOutcome
     Title,
     /// <summary>Playing, but the nowplaying feed had no title.</summary>
     NoTitle,
-    /// <summary>Nothing playing.</summary>
+    /// <summary>The stream carries no titles at all (no metadata, or HLS).</summary>
     NoTitles,
     /// <summary>The station wouldn't play or its nowplaying page wouldn't answer.</summary>
     Failed,
