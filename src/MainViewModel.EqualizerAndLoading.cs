@@ -473,7 +473,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         SyncFilters();
     }
 
-    /// <summary>Applies the current nav, search and SortBox choices to the station list.</summary>
+    /// <summary>Applies the current nav, search and sort choices to the station list.</summary>
     private void Refresh()
     {
         var country = SelectedCountry?.DisplayName ?? "";

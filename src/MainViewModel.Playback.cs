@@ -17,7 +17,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Each list holds its own Station objects, so rows are matched by id rather than by
         // reference.
         foreach (var station in Stations) station.IsCurrent = station.Id == id;
-        foreach (var fav in _settings.Watched) fav.IsCurrent = fav.Id == id;
+        foreach (var watched in _settings.Watched) watched.IsCurrent = watched.Id == id;
     }
 
     [RelayCommand]

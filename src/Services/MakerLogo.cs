@@ -90,12 +90,12 @@ public sealed record LogoSheet
 		}
 
 		// every frame fits the square side, whatever its own picture
-		var size = kept[0].Frame;
+		var firstFrame = kept[0].Frame;
 		// scaled from the first frame only and never enlarged: 256×128 gives ratio 0.5, so 128×64
 		// cells; other frames are stretched to that size whatever their shape
-		double ratio = Math.Min(1.0, side / (double)Math.Max(size.PixelWidth, size.PixelHeight));
-		int w = Math.Max(1, (int)Math.Round(size.PixelWidth * ratio));
-		int h = Math.Max(1, (int)Math.Round(size.PixelHeight * ratio));
+		double ratio = Math.Min(1.0, side / (double)Math.Max(firstFrame.PixelWidth, firstFrame.PixelHeight));
+		int w = Math.Max(1, (int)Math.Round(firstFrame.PixelWidth * ratio));
+		int h = Math.Max(1, (int)Math.Round(firstFrame.PixelHeight * ratio));
 		// a near-square grid: 10 frames give 4 columns and 3 rows
 		int columns = (int)Math.Ceiling(Math.Sqrt(kept.Count));
 		var sheet = new LogoSheet(kept.Count, columns,
@@ -109,12 +109,12 @@ public sealed record LogoSheet
 		{
 			// CopyPixels below assumes 4 bytes a pixel, hence the Bgra32 conversion first
 			var bgra = Bgra(Scaled(kept[i].Frame, w, h));
-			var row = new byte[w * 4 * h];
-			bgra.CopyPixels(row, w * 4, 0);
+			var cell = new byte[w * 4 * h];
+			bgra.CopyPixels(cell, w * 4, 0);
 			int x = i % columns * w, y = i / columns * h;
-			for (int row_y = 0; row_y < h; row_y++)
+			for (int cellY = 0; cellY < h; cellY++)
 				Buffer.BlockCopy(
-					row, row_y * w * 4, pixels, (y + row_y) * stride + x * 4, w * 4);
+					cell, cellY * w * 4, pixels, (y + cellY) * stride + x * 4, w * 4);
 		}
 
 		var image = BitmapSource.Create(w * columns, h * sheet.Rows,

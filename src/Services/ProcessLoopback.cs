@@ -209,31 +209,32 @@ internal sealed partial class ProcessLoopback : IDisposable
     // Windows hands the sound back on its own thread, so this waits.
     private static IAudioClient Activate()
     {
-        // root points at all, so both are freed only after the wait for Windows' answer.
-        var all = Marshal.AllocHGlobal(sizeof(int) * 3);
-        var root = Marshal.AllocHGlobal(6 * sizeof(int));
+        // variant points at loopbackParams, so both are freed only after the wait for Windows'
+        // answer.
+        var loopbackParams = Marshal.AllocHGlobal(sizeof(int) * 3);
+        var variant = Marshal.AllocHGlobal(6 * sizeof(int));
 
         try
         {
             // Everything under this process.
-            Marshal.WriteInt32(all, 0, 1);
-            Marshal.WriteInt32(all, 4, Environment.ProcessId);
-            Marshal.WriteInt32(all, 8, 0);
+            Marshal.WriteInt32(loopbackParams, 0, 1);
+            Marshal.WriteInt32(loopbackParams, 4, Environment.ProcessId);
+            Marshal.WriteInt32(loopbackParams, 8, 0);
 
             // All 24 bytes are zeroed so the parts of the variant not written below stay empty.
             for (var i = 0; i < 6 * sizeof(int); i += sizeof(int))
             {
-                Marshal.WriteInt32(root, i, 0);
+                Marshal.WriteInt32(variant, i, 0);
             }
-            Marshal.WriteInt16(root, 0, 65);                          // VT_BLOB
-            Marshal.WriteInt32(root, 8, sizeof(int) * 3);             // the blob's size
-            Marshal.WriteIntPtr(root, 16, all);
+            Marshal.WriteInt16(variant, 0, 65);                       // VT_BLOB
+            Marshal.WriteInt32(variant, 8, sizeof(int) * 3);          // the blob's size
+            Marshal.WriteIntPtr(variant, 16, loopbackParams);
 
             var completion = new Completion();
             Marshal.ThrowExceptionForHR(ActivateAudioInterfaceAsync(
                 "VAD\\Process_Loopback",
                 typeof(IAudioClient).GUID,
-                root,
+                variant,
                 completion,
                 out var operation));
             // The 5 s bound turns a missing answer into a TimeoutException, reported through
@@ -249,8 +250,8 @@ internal sealed partial class ProcessLoopback : IDisposable
         }
         finally
         {
-            Marshal.FreeHGlobal(root);
-            Marshal.FreeHGlobal(all);
+            Marshal.FreeHGlobal(variant);
+            Marshal.FreeHGlobal(loopbackParams);
         }
     }
 

@@ -232,12 +232,12 @@ public sealed class StationWatch : IDisposable
             // Never looked at before: the status page is one request. A station whose
             // server answers nothing is not looked for again; one that answers says
             // what it is playing.
-            var at = await StatusTitle.FindAsync(inner, allowLocal, cancel).ConfigureAwait(false);
+            var status = await StatusTitle.FindAsync(inner, allowLocal, cancel).ConfigureAwait(false);
             // Null is remembered too: a station whose server had no page is not looked for again
             // until it leaves the list and comes back. Where there is no page, this same read goes
             // on to the ICY metadata.
-            lock (_gate) _status[id] = at is null ? null : at.Value.Source;
-            if (at is { } found)
+            lock (_gate) _status[id] = status is null ? null : status.Value.Source;
+            if (status is { } found)
             {
                 AppLog.Info($"Watch: {id} read from its server's status page ({found.Source.Kind})");
                 return found.Title is null

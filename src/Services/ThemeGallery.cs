@@ -131,7 +131,7 @@ public static class ThemeGallery
         if (token is null || token.Length != 64)
             throw new GalleryException("The gallery's answer couldn't be read.");
         // The service's "by" wins, and the name asked for is used when it's absent or null.
-        var sharer = new Sharer(token, reply.RootElement.TryGetProperty("by", out var asked) ? asked.GetString() ?? by : by);
+        var sharer = new Sharer(token, reply.RootElement.TryGetProperty("by", out var given) ? given.GetString() ?? by : by);
         // Saved before returning, so the token isn't lost if the caller fails after this.
         Sharer.Save(sharer);
         return sharer;

@@ -822,7 +822,7 @@ public static class ThemeManager
         sweep.Add(new GradientStop(M(System.Windows.Media.Color.FromRgb(0x22, 0xE6, 0xFF)), 0));
         sweep.Add(new GradientStop(M(System.Windows.Media.Color.FromRgb(0x8A, 0x6B, 0xFF)), 0.55));
         sweep.Add(new GradientStop(M(System.Windows.Media.Color.FromRgb(0xFF, 0x3D, 0xF0)), 1));
-        var ptr = new LinearGradientBrush(sweep, new Point(0, 1), new Point(1, 0));
+        var sweepBrush = new LinearGradientBrush(sweep, new Point(0, 1), new Point(1, 0));
         System.Func<Pen, Pen> roundCap = pen =>
         {
             pen.StartLineCap = pen.EndLineCap = PenLineCap.Round;
@@ -835,7 +835,7 @@ public static class ThemeManager
         var needle = 312;
         // The needle at 312° reads (312 − 150) / 12 + 88 = 101.5, the same figure the digits show.
         group.Children.Add(new GeometryDrawing(null,
-            roundCap(new Pen(ptr, 14)), Arc(150, needle, 110)));
+            roundCap(new Pen(sweepBrush, 14)), Arc(150, needle, 110)));
         var needleBrush = new SolidColorBrush(daylight ? t.Ink : System.Windows.Media.Colors.White);
         group.Children.Add(new GeometryDrawing(null,
             roundCap(new Pen(needleBrush, 4)),

@@ -54,12 +54,12 @@ public static class TitleIcon
     internal static BitmapSource Tint(BitmapSource frame, Color ink)
     {
         // Bgra32 gives four bytes per pixel, in the order B, G, R, A.
-        var argb = new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
-        var w = argb.PixelWidth;
-        var h = argb.PixelHeight;
+        var bgra = new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
+        var w = bgra.PixelWidth;
+        var h = bgra.PixelHeight;
         var stride = w * 4;
         var p = new byte[stride * h];
-        argb.CopyPixels(p, stride, 0);
+        bgra.CopyPixels(p, stride, 0);
 
         for (var i = 0; i < p.Length; i += 4)
         {
@@ -78,7 +78,7 @@ public static class TitleIcon
             p[i + 3] = (byte)alpha;
         }
 
-        var tinted = BitmapSource.Create(w, h, argb.DpiX, argb.DpiY, PixelFormats.Bgra32, null, p, stride);
+        var tinted = BitmapSource.Create(w, h, bgra.DpiX, bgra.DpiY, PixelFormats.Bgra32, null, p, stride);
         // Frozen frames can be shared by every window's logo.
         tinted.Freeze();
         return tinted;
@@ -156,11 +156,11 @@ public static class TitleIcon
             clip = c;
             icon.Source = clip.Images[Math.Min(frame, clip.Images.Length - 1)];
         }
-        void Theme() => icon.Dispatcher.BeginInvoke(Reload, DispatcherPriority.Background);
+        void Recolour() => icon.Dispatcher.BeginInvoke(Reload, DispatcherPriority.Background);
 
         // The icon listens only while loaded, so a closed window isn't kept alive by the theme's
         // event; a window loaded after a theme change picks up the new frames.
-        void Loaded(object a, RoutedEventArgs b) { ThemeManager.Changed += Theme; Reload(); }
+        void Loaded(object a, RoutedEventArgs b) { ThemeManager.Changed += Recolour; Reload(); }
         void VisibilityChanged(object a, DependencyPropertyChangedEventArgs b) => Drive();
 
         // Only animates while visible and while Windows has animations on.
@@ -191,7 +191,7 @@ public static class TitleIcon
         icon.Loaded += Loaded;
         icon.IsVisibleChanged += VisibilityChanged;
         // Drive starts the timer again when the icon is shown once more.
-        icon.Unloaded += (_, _) => { timer.Stop(); ThemeManager.Changed -= Theme; };
+        icon.Unloaded += (_, _) => { timer.Stop(); ThemeManager.Changed -= Recolour; };
         Drive();
     }
 }
